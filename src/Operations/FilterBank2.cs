@@ -1,0 +1,92 @@
+#define THROW_EXCEPTION_ON_ERROR
+using Agilent.TMFramework.ComponentModel;
+using Agilent.TMDeveloper.ComponentModel;
+using Agilent.CalTest.ModuleCommon;
+using Spex = Agilent.Etms.MeasurementDrivers.Interfaces.ISpectrumAnalyzer;
+using Module = Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
+using SelfTest = Agilent.CalTest.Modules.CRFSourceSelfTest.Operations;
+using TestLlibrary = Agilent.SAFaultDetectives.TestLib;
+
+namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
+{
+    /// <summary>
+    /// Filter-bank self-test step that loads its sub-test list from FilterBank2.csv and uses the
+    /// spectrum analyzer submodule "SA".
+    /// </summary>
+    [System.ComponentModel.DesignerCategory("Code")]
+    [CalTestAlgorithm(600, "Filter Bank 2", OperationType = OperationTypeEnum.CalibrationAlgorithm)]
+    internal class FilterBank2 : SelfTestMeasurementModule
+    {
+        TestLlibrary.CSVDrivingData drivingdata;
+        TestLlibrary.CSVDrivingData configPadB;
+        System.Collections.ArrayList reqSubTests, subStatus;
+        [Resource(ResourceKind.Submodule, "SA")]
+        Spex sa;
+
+        /// <summary>
+        /// Create an instance of the algorithm.
+        /// </summary>
+        /// <param name="container">The testplan container.</param>
+        public FilterBank2(System.ComponentModel.IContainer container) : base(container){}
+        public FilterBank2(){}
+
+        protected override void UserAssemble()
+        {
+            base.UserAssemble();
+            // The analyzer is fetched here rather than in setup so it is bound once the submodule
+            // tree is assembled.
+            sa = (Spex)SubmoduleService.GetSubmodule(this, "SA", typeof(Spex));
+        }
+
+        protected override void UserSetup()
+        {
+            base.UserSetup();
+            // The step starts as passed; only a later failing check can turn it to failed.
+            Status = PrimaryOutcome.Passed;
+
+            drivingdata = new TestLlibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\FilterBank2.csv");
+            configPadB = new TestLlibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");
+            subStatus = new System.Collections.ArrayList();
+            
+            // Each key in the CSV is one sub-test to run, in file order.
+            reqSubTests = drivingdata.GetKeyDataList();
+        }
+
+        protected override void UserCleanup()
+        {
+            base.UserCleanup();
+        }
+
+        /// <summary>
+        /// Returns 'F' if any entry is 'F', otherwise 'P'; an empty array gives 'P'.
+        /// </summary>
+        char CheckSubTestPassFail(char[] status)
+        {
+            char Pass_fail = 'P';
+
+            for (int i = 0; i < status.Length; i++)
+            {
+                if (status[i] == 'F') Pass_fail = 'F';
+            }
+
+            return Pass_fail;
+        }
+
+        /// <summary>
+        /// Looks up the floor value whose frequency matches exactly; with no match, or empty
+        /// arrays, it returns 0. On duplicate frequencies the last match wins.
+        /// </summary>
+        private double floor(double frequency, double[] floor_frequencies, double[] floor_values)
+        {
+            double floor = 0;
+            for (int i = 0; i < floor_frequencies.Length; i++)
+            {
+                if (frequency == floor_frequencies[i])
+                {
+                    floor = floor_values[i];
+                }
+            }
+            return floor;
+        }
+    }
+}

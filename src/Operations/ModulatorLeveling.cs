@@ -1,0 +1,188 @@
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Windows.Forms;
+using Agilent.CalTest.Common;
+using Agilent.CalTest.ModuleCommon;
+using Agilent.CalTest.Modules.CRFSourceCalibration.Utilities;
+using Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
+using Agilent.CalTest.ModuleCommon.DesignTime;
+using Agilent.Etms.MeasurementDrivers.Interfaces;
+using Agilent.Etms.MeasurementDrivers.SS.Interfaces;
+using Agilent.SAFaultDetectives.TestLib;
+using Agilent.TMDeveloper.ComponentModel.CalTest;
+using Agilent.TMDeveloper.ComponentModel.Common;
+using Agilent.TMDeveloper.ComponentModel.ConfigurationManagement;
+using Agilent.TMDeveloper.ComponentModel.Measurement;
+using Agilent.TMDeveloper.ComponentModel.TestExpert;
+using Agilent.TMDeveloper.Physical.StandardUnit.Power;
+using Agilent.TMFramework.ComponentModel;
+using Agilent.TMFramework.ComponentModel.Configuration;
+using Agilent.TMFramework.ComponentModel.Information;
+using Agilent.TMFramework.MeasurementDomain;
+using Agilent.TMDeveloper.Physical;
+using Agilent.TMDeveloper.Physical.Contexts;
+using Agilent.TMDeveloper.Physical.Contexts.Specification;
+using Agilent.TMDeveloper.Physical.Contexts.Strategy;
+using Agilent.TMDeveloper.Physical.Measurement;
+using Agilent.TMDeveloper.Physical.Measurement.RF;
+using Agilent.TMDeveloper.Physical.Measurement.Contexts;
+using Agilent.TMDeveloper.ComponentModel;
+using Agilent.Apa.MfgTools.SlugUtils;
+using Agilent.Apa.MfgTools.MfgUtils;
+using Agilent.TMDeveloper.Physical.StandardUnit.Power.Arithmetic;
+using System.Runtime.CompilerServices;
+
+
+
+namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
+{
+    /// <summary>
+    /// Test step that loads the modulator leveling tables and the analyzer; the shown helpers cover
+    /// limit scaling, pass/fail checks and latch sweeps.
+    /// </summary>
+    [CalTestAlgorithm(400, "Modulator Leveling")]
+    [DesignerCategory("Code")]
+
+    internal class ModulatorLeveling : SelfTestMeasurementModule
+    {
+        private CSVDrivingData drivingdata;
+        private CSVDrivingData configPadB;
+        private ArrayList reqSubTests;
+
+        [Resource(ResourceKind.Submodel, "SA")]
+        private ISpectrumAnalyzer sa;
+
+        public ModulatorLeveling(IContainer container) : base(container)
+        { }
+        public ModulatorLeveling()
+        { }
+
+        protected override void UserAssemble()
+        {
+            base.UserAssemble();
+            sa = (ISpectrumAnalyzer)SubmoduleService.GetSubmodule(this, "SA", typeof(ISpectrumAnalyzer));
+        }
+        protected override void UserSetup()
+        {
+            base.UserSetup();
+            Status = PrimaryOutcome.Skip;
+
+            //csvData
+            drivingdata = new CSVDrivingData(SelfTestUtils.WorkingDirectory + @"\csv\ModulatorLeveling.csv");
+            configPadB = new CSVDrivingData(SelfTestUtils.WorkingDirectory + @"\csv\config_PADB.csv");
+
+            reqSubTests = drivingdata.GetKeyDataList();
+
+            DateTime now = DateTime.Now;
+        }
+
+        protected override void UserCleanup()
+        {
+            base.UserCleanup();
+
+        }
+
+        /// <summary>
+        /// Scales each limit by p percent of its own margin: limit 10, margin 5, p = -1 gives 9.5;
+        /// p = 1 gives 10.5. limitMargin must hold at least as many entries as vTraceLimit.
+        /// </summary>
+        private double[] GenerateLimit(ArrayList vTraceLimit, ArrayList vLimitMargin, int p)
+        {
+            double[] traceLimit = SelfTestUtils.ConvertArrayListToDouble(vTraceLimit);
+            double[] limitMargin = SelfTestUtils.ConvertArrayListToDouble(vLimitMargin);
+            for (int i = 0; i < traceLimit.Length; i++)
+                traceLimit[i] = traceLimit[i] * (1 + p * limitMargin[i] * 0.01);
+
+
+            return traceLimit;
+        }
+
+        /// <summary>
+        /// Fails if any point lies on or outside the band limit*(1 ± margin%), so a point equal to
+        /// a band edge fails. aTrace must be at least as long as the limit list; with an empty list
+        /// the result is 'P'.
+        /// </summary>
+        private char checkTraceStatus(double[] aTrace, ArrayList vTraceLimit, ArrayList vLimitMargin)
+        {
+            double[] traceLimit = SelfTestUtils.ConvertArrayListToDouble(vTraceLimit);
+            double[] limitMargin = SelfTestUtils.ConvertArrayListToDouble(vLimitMargin);
+            
+            
+            char status = 'P';
+            for (int i = 0; i < traceLimit.Length; i++)
+            {
+                   // For a negative limit the lower and upper products swap, and the band then
+                   // catches every point.
+                   if (  (aTrace[i] <= traceLimit[i] * (1 - limitMargin[i] * 0.01))
+                      || (aTrace[i] >= traceLimit[i] *  (1 + limitMargin[i] * 0.01))
+                      )
+                      status = 'F';
+            }
+
+            return status;
+        }
+
+        /// <summary>
+        /// Bounds are inclusive: a value equal to either limit passes.
+        /// </summary>
+        private char checkStatus(double dMeasValue, double dLowerLimit, double dUpperLimit)
+        {
+            char status = 'P';
+            if (dMeasValue < dLowerLimit || dMeasValue > dUpperLimit)
+                status = 'F';
+            return status;
+        }
+
+        /// <summary>
+        /// Copies one row of the matrix into trace, which must have at least GetLength(1) slots;
+        /// the passed array is filled and returned.
+        /// </summary>
+        private double[] grabRow(double[,] aMeasValue, double[] trace, int row)
+        {
+            for(int rows = 0; rows < aMeasValue.GetLength(1);rows++)  
+                trace[rows]= aMeasValue[row,rows];
+
+            return trace;
+        }
+
+        /// <summary>
+        /// Steps the latch from min to max and reads four nodes at each step; row k of the result
+        /// holds node k+1. stepsize must be positive, or the division throws or the loop never
+        /// ends.
+        /// </summary>
+        private double[,] changeAndMeasure_x4(string changingLatch, string abusNode1, string abusNode2, string abusNode3, string abusNode4, int min, int max, int stepsize)
+        {
+
+            // Counts the inclusive steps: min 0, max 100, step 25 gives 5 columns. If max-min is
+            // not a multiple of stepsize, the last value written is the largest step not above
+            // max.
+            int stepsNum = (max - min) / stepsize + 1;
+            double[,] temp = new double[4, stepsNum];
+
+            int i = 0;
+            for (int step = min; step <= max; step += stepsize)
+            {
+                i = (step - min) / stepsize;
+                mDut.WriteLatch(changingLatch, step);
+                temp[0, i] = mDut.ReadAbus(abusNode1, 1, 20, 1);
+                // Node 1 is read twice and only the second reading is kept.
+                temp[0, i] = mDut.ReadAbus(abusNode1, 1, 20, 1);
+                temp[1, i] = mDut.ReadAbus(abusNode2, 1, 20, 1);
+                temp[2, i] = mDut.ReadAbus(abusNode3, 1, 20, 1);
+                temp[3, i] = mDut.ReadAbus(abusNode4, 1, 20, 1);
+            }
+            return temp;
+        }
+        /// <summary>
+        /// Writes the three fixed DAC values used as the baseline I/Q state.
+        /// </summary>
+        private void DefaultIQsettings()
+        {
+            mDut.WriteLatch("CRFS PRESTO_LO_LEVEL_DAC", 21044);
+            mDut.WriteLatch("CRFS PRESTO_QUAD_DAC", 35000);
+            mDut.WriteLatch("CRFS PRESTO_VBLO_DAC", 18350);
+            
+        }
+    }
+}
