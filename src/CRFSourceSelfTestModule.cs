@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Agilent.CalTest.Common;
 using Agilent.CalTest.ModuleCommon;
-using Agilent.TMFramework.MeasurementFw.Interfaces;
 using Agilent.CalTest.Modules.CRFSourceCalibration;
 
 using Agilent.CalTest.Modules.CRFSourceSelfTest;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Agilent.CalTest.Common.BaseTypes;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Apa.MfgTools.SlugUtils;
@@ -9,7 +8,6 @@ using Agilent.CalTest.ModuleCommon;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
-using Agilent.CalTest.Common.DataClasses;
 
 namespace Agilent.CalTest.Modules.CRFSourceSelfTest
 {

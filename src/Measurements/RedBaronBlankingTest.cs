@@ -6,14 +6,10 @@ using System.Windows.Forms;
 using System.IO;
  using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Common;
-using Agilent.Etms.MeasurementDrivers.SS.Interfaces;
-using Agilent.CalTest.Modules.CRFSourceCalibration.Measurements;
-using Agilent.CalTest.ModuleCommon.Exceptions;
 using Agilent.CalTest.Modules.CRFSourceCalibration;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.TMDeveloper.ComponentModel;
-using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.SAFaultDetectives.TestLib;
 

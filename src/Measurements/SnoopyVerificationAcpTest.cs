@@ -180,7 +180,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
             ISequenceService svcSequencer = (ISequenceService)GetService(typeof(ISequenceService));
             string MsgText = "Using qty. 4 of part number 5062-6681:\n1)  Connect Port 0 to Port 4\n2)  Connect Port 1 to Port 5\n3)  Connect Port 2 to Port 6\n4)  Connect Port 3 to Port 7";
-            DialogResult response = svcSequencer.PopupDialogBox(MsgText, "OK", "Cancel", "", "", "");
+            DialogResult response = (DialogResult)svcSequencer.PopupDialogBox(MsgText, "OK", "Cancel", "", "", "");
 
             // Cancel skips all instrument setup, the sweep and the finally block, and the test is
             // recorded as failed.

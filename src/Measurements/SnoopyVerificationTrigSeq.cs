@@ -5,7 +5,6 @@ using System.Threading;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Common;
-using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.Apa.MfgTools.MfgUtils;
 
 

@@ -1,10 +1,8 @@
 using System;
 using System.ComponentModel;
 
-using Agilent.CalTest.AcquisitionModules.Common;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
-using Agilent.TestLib.TestHelpers;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.CalTest.ModuleCommon;
 using System.IO;

@@ -3,9 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
-using Agilent.Etms.MeasurementDrivers.SS.Interfaces.Common;
 using Agilent.CalTest.ModuleCommon;
-using Agilent.CalTest.ModuleCommon.Exceptions;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.TMFramework.ComponentModel;
 

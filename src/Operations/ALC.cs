@@ -5,16 +5,11 @@ using System.Collections;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common;
 using Agilent.CalTest.ModuleCommon;
-using Agilent.SAFaultDetectives.ComponentModel;
 using Agilent.SAFaultDetectives.TestLib;
 using Agilent.CalTest.Modules.CRFSourceCalibration;
-using Agilent.CalTest.Modules.CRFSourceCalibration.Utilities;
 using Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
-using Agilent.CalTest.ModuleCommon.Datalogging;
-using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.Apa.MfgTools.SlugUtils;
-using Agilent.Etms.MeasurementDrivers.PowerSupplies;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 #endregion
 

@@ -2,13 +2,9 @@ using System;
 using System.ComponentModel;
 using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.ModuleCommon;
-using Agilent.CalTest.Instruments;
 using Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
-using Agilent.CalTest.Modules.CRFSourceSelfTest.Plugins;
-using Agilent.CalTest.Diagnostics;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.SAFaultDetectives.TestLib;
-using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
 namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
 {

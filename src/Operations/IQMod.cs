@@ -6,27 +6,12 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Agilent.CalTest.Common;
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.CRFSourceCalibration;
-using Agilent.CalTest.Modules.CRFSourceCalibration.Utilities;
 using Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
-using Agilent.CalTest.ModuleCommon.AnalysisDataEntities;
-using Agilent.CalTest.ModuleCommon.AnalysisDataUtilities;
-using Agilent.CalTest.ScpiCommands;
-using Agilent.CalTest.ModuleCommon.Datalogging;
-using Agilent.TMDeveloper.ComponentModel.Common;
 using Agilent.TMFramework.ComponentModel;
-using Agilent.SAFaultDetectives.ComponentModel;
 using Agilent.Apa.MfgTools.SlugUtils;
-using Agilent.Etms.MeasurementDrivers.PowerSupplies;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
-using Agilent.Etms.MeasurementDrivers;
-using Agilent.CalTest.Modules.CRFSourceSelfTest.SASelfTestOperations;
-using Agilent.Etms.MeasurementDrivers.SS.Interfaces;
 using System.Xml.Serialization;
 using Agilent.SAFaultDetectives.TestLib;
-using Agilent.CalTest.ModuleCommon.CalDataEntities;
-using Agilent.CalTest.Common.ExceptionStrings;
-using Agilent.SAFaultDetectives.ExceptionLib;
-using Agilent.CalTest.ModuleCommon.CalLimits;
 
 
 namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations

@@ -8,12 +8,9 @@ using Agilent.SAFaultDetectives.TestLib;
 
 using Agilent.CalTest.ModuleCommon;
 using Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
-using Agilent.CalTest.Common.BaseTypes;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
-using Agilent.CalTest.Common.Parameters;
 using Agilent.Apa.MfgTools.SlugUtils;
-using Agilent.CalTest.Common.DataClasses;
 using Agilent.Apa.MfgTools.MfgUtils;
 
 
