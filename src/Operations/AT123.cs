@@ -100,6 +100,71 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             mDut.WriteLatch(mNames.AlcModOffsetDacName, 0);
         }
 
+        /// <summary>
+        /// For each row, measures the drop from the reference to the test attenuator settings both
+        /// on the detector (relative) and on the analyzer (absolute), and checks the one nearer the
+        /// centre of the limits.
+        /// </summary>
+        public override AgTMF.PrimaryOutcome UserRun(object[] vars)
+        {
+            base.SetProgressBarTotalSteps(reqSubTests.Count);
+
+            System.Collections.ArrayList referenceSettings, testSettings;
+            String detectionNode;
+            double lowerLimits, upperLimits, frequency;
+            double relative, absolute, measuredValue;
+
+            DateTime startTime = DateTime.Now;
+            for (int i = 0; i < reqSubTests.Count; i++)
+            {
+                try
+                {
+                    String subTest = reqSubTests[i].ToString();
+                    drivingdata.GetData(subTest, "Reference Settings", out referenceSettings);
+                    drivingdata.GetData(subTest, "Test Settings", out testSettings);
+                    drivingdata.GetData(subTest, "Detection Node", out detectionNode);
+                    drivingdata.GetData(subTest, "Frequency", out frequency);
+                    drivingdata.GetData(subTest, "Lower Limits", out lowerLimits);
+                    drivingdata.GetData(subTest, "Upper Limits", out upperLimits);
+                    double[] reference = SelfTestUtils.ConvertArrayListToDouble(referenceSettings);
+                    double[] test = SelfTestUtils.ConvertArrayListToDouble(testSettings);
+
+                    // relative: the drop the detector sees, in dB
+                    double referenceReading = initAT123(reference, detectionNode);
+                    double testReading = initAT123(test, detectionNode);
+                    relative = 10 * Math.Log10(referenceReading / testReading);
+
+                    // absolute: the drop the analyzer sees, in dB
+                    initAT123(reference);
+                    double referenceLevel = SelfTestUtils.FindSignalAndMeasure(frequency, -50.0, 30.0, 3, sa);
+                    initAT123(test);
+                    double testLevel = SelfTestUtils.FindSignalAndMeasure(frequency, referenceLevel - upperLimits, referenceLevel, 3, sa);
+                    absolute = referenceLevel - testLevel;
+
+                    measuredValue = ChooseMeasurementMethod(relative, absolute, lowerLimits, upperLimits);
+                    char rowStatus = SelfTestUtils.CheckWithinLimits(lowerLimits, measuredValue, upperLimits);
+                    subStatus.Add(rowStatus);
+                    StatusService.UpdateConditionStatus(this, subTest, measuredValue, upperLimits, lowerLimits, rowStatus == 'P' ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
+
+                    String message = subTest + "\tRelative: " + relative.ToString("N2") + "\tAbsolute: " + absolute.ToString("N2") + "\tPass/Fail: " + rowStatus;
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, message);
+                }
+                catch (Exception e)
+                {
+                    LoggingUtils.logErrorMessage(OperationName, e.Message + " : " + (e.InnerException != null ? e.InnerException.Message : ""));
+                    subStatus.Add('F');
+                }
+                IncrementProgress();
+            }
+
+            if (CheckSubTestPassFail((char[])subStatus.ToArray(typeof(char))) == 'F')
+                Status = AgTMF.PrimaryOutcome.Failed;
+
+            TimeSpan timeSpan = DateTime.Now - startTime;
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Test Duration: " + timeSpan.ToString());
+            return Status;
+        }
+
         double ChooseMeasurementMethod(double dRelativeResult, double dAbsoluteResult, double dLowerLimits, double dUpperLimits)
         {
             double dDesignCenter = (dUpperLimits + dLowerLimits) / 2;

@@ -43,6 +43,74 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             DateTime Start = DateTime.Now;
         }
 
+        /// <summary>
+        /// Selects each row's band of filter bank 1 and checks the detector reading above that
+        /// frequency's floor against the row's limits.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] vars)
+        {
+            base.SetProgressBarTotalSteps(reqSubTests.Count);
+
+            string DetectionNode;
+            double Frequency, Floor, Lower_Limit, Upper_Limit;
+            double measurement;
+            double[] floor_frequencies = new double[reqSubTests.Count];
+            double[] floor_values = new double[reqSubTests.Count];
+
+            // The floor table holds every row's frequency and floor. A row that can't be read
+            // here keeps a NaN frequency, which matches nothing, and is reported below.
+            for (int count = 0; count < reqSubTests.Count; count++)
+            {
+                floor_frequencies[count] = double.NaN;
+                try
+                {
+                    drivingdata.GetData(reqSubTests[count].ToString(), "Frequency", out Frequency);
+                    drivingdata.GetData(reqSubTests[count].ToString(), "Floor", out Floor);
+                    floor_frequencies[count] = Frequency;
+                    floor_values[count] = Floor;
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            DateTime Start = DateTime.Now;
+            for (int count = 0; count < reqSubTests.Count; count++)
+            {
+                try
+                {
+                    string KeyName = reqSubTests[count].ToString();
+                    drivingdata.GetData(KeyName, "Frequency", out Frequency);
+                    drivingdata.GetData(KeyName, "Detection Node", out DetectionNode);
+                    drivingdata.GetData(KeyName, "Floor", out Floor);
+                    drivingdata.GetData(KeyName, "Lower Limits", out Lower_Limit);
+                    drivingdata.GetData(KeyName, "Upper Limits", out Upper_Limit);
+
+                    SelfTestUtils.SetFilterBank1(Frequency, mDut);
+                    measurement = ReadAndAverage(DetectionNode, mDut) - floor(Frequency, floor_frequencies, floor_values);
+
+                    if (SelfTestUtils.CheckWithinLimits(Lower_Limit, measurement, Upper_Limit) == 'P')
+                        StatusService.UpdateConditionStatus(this, KeyName, measurement, Upper_Limit, Lower_Limit, CalTestStatusEnum.Pass);
+                    else
+                    {
+                        StatusService.UpdateConditionStatus(this, KeyName, measurement, Upper_Limit, Lower_Limit, CalTestStatusEnum.Fail);
+                        Status = PrimaryOutcome.Fail;
+                    }
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, KeyName + " : " + Frequency + " MHz, above floor " + Floor + ": " + measurement.ToString("F4"));
+                }
+                catch (Exception exc)
+                {
+                    LoggingUtils.logErrorMessage(this.OperationName, exc.Message);
+                    Status = PrimaryOutcome.Fail;
+                }
+                IncrementProgress();
+            }
+
+            TimeSpan duration = DateTime.Now - Start;
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, "Test Duration: " + duration.ToString());
+            return base.Status;
+        }
+
         protected override void UserCleanup()
         {
             base.UserCleanup();

@@ -1,7 +1,9 @@
 #define THROW_EXCEPTION_ON_ERROR
+using System;
 using Agilent.TMFramework.ComponentModel;
 using Agilent.TMDeveloper.ComponentModel;
 using Agilent.CalTest.ModuleCommon;
+using Agilent.Apa.MfgTools.MfgUtils;
 using Spex = Agilent.Etms.MeasurementDrivers.Interfaces.ISpectrumAnalyzer;
 using Module = Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
 using SelfTest = Agilent.CalTest.Modules.CRFSourceSelfTest.Operations;
@@ -50,6 +52,72 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             
             // Each key in the CSV is one sub-test to run, in file order.
             reqSubTests = drivingdata.GetKeyDataList();
+        }
+
+        /// <summary>
+        /// Tunes the output to each row's frequency through filter bank 2 and checks the level the
+        /// analyzer finds above that frequency's floor against the row's limits.
+        /// </summary>
+        public override PrimaryOutcome UserRun(Object[] vars)
+        {
+            SetProgressBarTotalSteps(reqSubTests.Count);
+            double frequency, floorLevel, lowerLimits, upperLimits, measuredValue;
+            double[] floor_frequencies = new double[reqSubTests.Count];
+            double[] floor_values = new double[reqSubTests.Count];
+
+            // The floor table holds every row's frequency and floor. A row that can't be read
+            // here keeps a NaN frequency, which matches nothing, and is reported below.
+            for (int i = 0; i < reqSubTests.Count; i++)
+            {
+                floor_frequencies[i] = double.NaN;
+                try
+                {
+                    drivingdata.GetData(reqSubTests[i].ToString(), "Frequency", out frequency);
+                    drivingdata.GetData(reqSubTests[i].ToString(), "Floor", out floorLevel);
+                    floor_frequencies[i] = frequency;
+                    floor_values[i] = floorLevel;
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            DateTime startTime = DateTime.Now;
+            for (int i = 0; i < reqSubTests.Count; i++)
+            {
+                try
+                {
+                    string testname = reqSubTests[i].ToString();
+                    drivingdata.GetData(testname, "Frequency", out frequency);
+                    drivingdata.GetData(testname, "Floor", out floorLevel);
+                    drivingdata.GetData(testname, "Lower Limits", out lowerLimits);
+                    drivingdata.GetData(testname, "Upper Limits", out upperLimits);
+
+                    Module.SelfTestUtils.Default_out(frequency, mDut);
+                    Module.SelfTestUtils.SetFilterBank2(frequency, mDut);
+                    measuredValue = Module.SelfTestUtils.FindSignalAndMeasure(frequency, -50.0, 30.0, 3, sa) - floor(frequency, floor_frequencies, floor_values);
+
+                    char rowStatus = Module.SelfTestUtils.CheckWithinLimits(lowerLimits, measuredValue, upperLimits);
+                    subStatus.Add(rowStatus);
+                    StatusService.UpdateConditionStatus(this, testname, measuredValue, upperLimits, lowerLimits, rowStatus == 'P' ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
+
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium,
+                        testname + " : " + frequency + " MHz, above floor " + floorLevel + ": " + measuredValue.ToString("F2") + " dB, Pass/Fail: " + rowStatus);
+                }
+                catch (Exception e)
+                {
+                    LoggingUtils.logErrorMessage(OperationName, e.Message);
+                    subStatus.Add('F');
+                }
+                IncrementProgress();
+            }
+
+            if (CheckSubTestPassFail((char[])subStatus.ToArray(typeof(char))) == 'F')
+                Status = PrimaryOutcome.Failed;
+
+            TimeSpan duration = DateTime.Now - startTime;
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Medium, "Test Duration: " + duration.ToString());
+            return Status;
         }
 
         protected override void UserCleanup()

@@ -60,6 +60,62 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         }
         #endregion
 
+        #region User Run
+        /// <summary>
+        /// Sets the four I/Q offset DACs as each row's DAC Settings select and checks the reading of
+        /// the row's node against its limits.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] vars)
+        {
+            base.SetProgressBarTotalSteps(reqSubTests.Count);
+            string detectionNode;
+            double upper, lower, measuredValue;
+            ArrayList dacSettings;
+            // The nodes in the order ReadIQAbus returns them.
+            string[] iqNodes = { "ABUS_I_P", "ABUS_I_N", "ABUS_Q_P", "ABUS_Q_N" };
+            char[] subtestPassFail = new char[reqSubTests.Count];
+
+            DateTime start = DateTime.Now;
+            for (int i = 0; i < reqSubTests.Count; i++)
+            {
+                try
+                {
+                    string subtestObj = reqSubTests[i].ToString();
+                    drivingdata.GetData(subtestObj, "DAC Settings", out dacSettings);
+                    drivingdata.GetData(subtestObj, "Detection Node", out detectionNode);
+                    drivingdata.GetData(subtestObj, "Lower Limits", out lower);
+                    drivingdata.GetData(subtestObj, "Upper Limits", out upper);
+
+                    int node = Array.IndexOf(iqNodes, detectionNode);
+                    if (node < 0)
+                        throw new ArgumentException("Detection Node " + detectionNode + " of " + subtestObj + " is not an I/Q node");
+
+                    ChangeIQDac(dacSettings);
+                    measuredValue = ReadIQAbus()[node];
+
+                    subtestPassFail[i] = SelfTestUtils.CheckWithinLimits(lower, measuredValue, upper);
+                    if (subtestPassFail[i] == 'P')
+                        StatusService.UpdateConditionStatus(this, subtestObj, measuredValue, upper, lower, CalTestStatusEnum.Pass);
+                    else
+                    {
+                        StatusService.UpdateConditionStatus(this, subtestObj, measuredValue, upper, lower, CalTestStatusEnum.Fail);
+                        this.Status = PrimaryOutcome.Failed;
+                    }
+                    LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, String.Concat("Subtest: ", subtestObj, ", Measured Value: ", measuredValue.ToString("N4")));
+                }
+                catch (Exception iqe)
+                {
+                    LoggingUtils.logErrorMessage(OperationName, iqe.Message);
+                    this.Status = PrimaryOutcome.Failed;
+                }
+                IncrementProgress();
+            }
+            TimeSpan testdur = DateTime.Now - start;
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Verbose, "Test Duration: " + testdur.ToString());
+            return this.Status;
+        }
+        #endregion
+
         #region Module Tear Down
         protected override void UserCleanup()
         {

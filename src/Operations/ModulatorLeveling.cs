@@ -57,6 +57,68 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             DateTime now = DateTime.Now;
         }
 
+        /// <summary>
+        /// For each row, sweeps the latch and reads four nodes at each step; every point is checked
+        /// against the band around the trace limit, and a node whose trace leaves its band fails the
+        /// operation.
+        /// </summary>
+        public override PrimaryOutcome UserRun(object[] vars)
+        {
+            SetProgressBarTotalSteps(reqSubTests.Count);
+
+            string latch;
+            int min, max, step;
+            ArrayList detectionNodes, traceLimit, limitMargin;
+
+            DateTime start = DateTime.Now;
+            for (int row = 0; row < reqSubTests.Count; row++)
+            {
+                try
+                {
+                    string rowName = reqSubTests[row].ToString();
+                    drivingdata.GetData(rowName, "Latch", out latch);
+                    drivingdata.GetData(rowName, "Min", out min);
+                    drivingdata.GetData(rowName, "Max", out max);
+                    drivingdata.GetData(rowName, "Step", out step);
+                    drivingdata.GetData(rowName, "Detection Nodes", out detectionNodes);
+                    drivingdata.GetData(rowName, "Trace Limit", out traceLimit);
+                    drivingdata.GetData(rowName, "Limit Margin", out limitMargin);
+
+                    DefaultIQsettings();
+                    double[,] measured = changeAndMeasure_x4(latch, detectionNodes[0].ToString(), detectionNodes[1].ToString(),
+                                                             detectionNodes[2].ToString(), detectionNodes[3].ToString(), min, max, step);
+                    double[] lowerLimits = GenerateLimit(traceLimit, limitMargin, -1);
+                    double[] upperLimits = GenerateLimit(traceLimit, limitMargin, 1);
+
+                    for (int node = 0; node < 4; node++)
+                    {
+                        double[] trace = grabRow(measured, new double[measured.GetLength(1)], node);
+                        for (int point = 0; point < trace.Length; point++)
+                        {
+                            string condition = rowName + " " + detectionNodes[node] + " @ " + (min + point * step);
+                            char pointStatus = checkStatus(trace[point], lowerLimits[point], upperLimits[point]);
+                            StatusService.UpdateConditionStatus(this, condition, trace[point], upperLimits[point], lowerLimits[point],
+                                                                pointStatus == 'P' ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
+                        }
+                        char traceStatus = checkTraceStatus(trace, traceLimit, limitMargin);
+                        if (traceStatus == 'F')
+                            Status = PrimaryOutcome.Fail;
+                        LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Information, rowName + " - " + detectionNodes[node] + " trace: " + traceStatus);
+                    }
+                }
+                catch (Exception eRow)
+                {
+                    LoggingUtils.logErrorMessage(OperationName, eRow.Message);
+                    Status = PrimaryOutcome.Fail;
+                }
+                IncrementProgress();
+            }
+
+            TimeSpan duration = DateTime.Now - start;
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Information, "Test Duration: " + duration.ToString());
+            return Status;
+        }
+
         protected override void UserCleanup()
         {
             base.UserCleanup();
