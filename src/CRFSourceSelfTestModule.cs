@@ -95,7 +95,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest
             else if (typeof(IStatusService).IsAssignableFrom(serviceType) ||
                 typeof(StatusService).IsAssignableFrom(serviceType))
             {
-                service = new StatusService();
+                service = new FDStatusService();
             }
             else if (typeof(IDatapointService).IsAssignableFrom(serviceType) ||
                 typeof(DatapointService).IsAssignableFrom(serviceType))
