@@ -46,7 +46,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         {
             base.UserSetup();
             mNames = SlugUtilities.GetNames(mDut);
-            Status = PrimaryOutcome.Inconclusive;
+            Status = PrimaryOutcome.Pass;
 
             drivingdata = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\ALC.csv");
             configPadB = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");

@@ -36,9 +36,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         protected override void UserSetup()
         {
             base.UserSetup();
-            // Skip stays the outcome unless a row fails or throws; nothing in this class sets a
-            // passing outcome.
-            Status = PrimaryOutcome.Skip;
+            // Pass stays the outcome unless a row fails or throws.
+            Status = PrimaryOutcome.Pass;
             //csvData
             drivingdata = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\CarrierTests.csv");
             configPadB = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");

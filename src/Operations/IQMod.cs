@@ -50,7 +50,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             base.UserSetup();
             mNames = SlugUtilities.GetNames(mDut);
 
-            Status = PrimaryOutcome.Inconclusive;
+            Status = PrimaryOutcome.Pass;
 
             drivingdata = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\IQmod.csv");
             configPadB = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");

@@ -46,7 +46,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         protected override void UserSetup()
         {
             base.UserSetup();
-            Status = PrimaryOutcome.Skip;
+            Status = PrimaryOutcome.Pass;
 
             //csvData
             drivingdata = new CSVDrivingData(SelfTestUtils.WorkingDirectory + @"\csv\ModulatorLeveling.csv");

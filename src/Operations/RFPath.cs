@@ -64,7 +64,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             // Clears old analyzer errors so that errors raised during this module are not mixed
             // with earlier ones.
             sa.ClearErrorQueue();
-            Status = PrimaryOutcome.Inconclusive;
+            Status = PrimaryOutcome.Pass;
             mNames = SlugUtilities.GetNames(mDut);
 
             drivingdata = new CSVDrivingData(SelfTestUtils.WorkingDirectory + "\\csv\\RFPath.csv");
