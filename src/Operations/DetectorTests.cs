@@ -149,29 +149,27 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                             logAmp = measurement1 - measurement;
                             break;
 
-                        // Both levels come from one range-finding call. Unlike the other cases,
-                        // here logAmp is index 3 minus index 4.
+                        // Both levels come from one range-finding call, whose readings run from
+                        // most attenuation to least, so logAmp is index 4 minus index 3.
                         case "ABUS_DET_MOD_FLT":
                         
                             double[] g = SelfTestUtils.EstablishAccurateDetectorRange(mDut);
                             measurement1 = g[4];
                             measurement = g[3];
-                            // With g[3] = -10.0 and g[4] = -25.0, logAmp is 15.0.
-                            logAmp = measurement - measurement1;
+                            // With g[3] = -25.0 and g[4] = -10.0, logAmp is 15.0.
+                            logAmp = measurement1 - measurement;
                             break;
                     }
-                    // The log line always prints measurement1 - measurement, even for
-                    // ABUS_DET_MOD_FLT, where logAmp is measurement - measurement1.
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, KeyName + " : ((" + measurement1.ToString("F2") + ") - (" + measurement.ToString("F2") + ")) = " + logAmp.ToString("F2"));
                     // Both limits are exclusive: a value exactly equal to either limit fails.
                     if (logAmp > Lower_Limit && logAmp < Upper_Limit)
                     {
-                        StatusService.UpdateConditionStatus(this, KeyName, logAmp, Lower_Limit, Upper_Limit, CalTestStatusEnum.Normal);
+                        StatusService.UpdateConditionStatus(this, KeyName, logAmp, Upper_Limit, Lower_Limit, CalTestStatusEnum.Normal);
                         output[count] = 'P';
                     }
                     else
                     {
-                        StatusService.UpdateConditionStatus(this, KeyName, logAmp, Lower_Limit, Upper_Limit, CalTestStatusEnum.Fail);
+                        StatusService.UpdateConditionStatus(this, KeyName, logAmp, Upper_Limit, Lower_Limit, CalTestStatusEnum.Fail);
                         // Status only ever moves from Pass to Fail here, so one failed sub-test
                         // fails the whole run.
                         Status = PrimaryOutcome.Fail;
