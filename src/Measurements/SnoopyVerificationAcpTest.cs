@@ -171,7 +171,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             // The list has 21 entries, matching pstart - pstop + 1 = -5 - (-25) + 1 = 21. That
             // count sizes pwr_index and the columns of adjlevel and altlevel, and i indexes them.
             // A longer list would overrun those arrays.
-            List<double> pl = new List<double>(new double[] { -5, -6, -7, -8, -9, -10, -11, -12, -12, -14, -15, -16, -17, -18, -19, -20, -21, -22, -23, -24, -25});
+            List<double> pl = new List<double>(new double[] { -5, -6, -7, -8, -9, -10, -11, -12, -13, -14, -15, -16, -17, -18, -19, -20, -21, -22, -23, -24, -25});
 
             //total work to be done in the loop
             int totalProgressSteps = np*(pstart - pstop + 1);
