@@ -114,9 +114,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             Port_Path = "RFIO5";
             Chan_Out = "RFIO6";
             Chan_Out1 = "RFIO7";
-            Chan_Inp1 = "RFIO0";
-            Chan_Inp2 = "RFIO1";
-            Chan_Inp = "RFIO2";
+            Chan_Inp1 = "RFIO1";
+            Chan_Inp2 = "RFIO2";
+            Chan_Inp = "RFIO0";
             Chan_Inp3 = "RFIO3";
 
  
@@ -296,7 +296,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
                 // The 24 acquisitions pair with the source steps in the same order: three per port
                 // path, with the last of each three using the Tempstr and Auto_Gain values chosen
-                // by the card type. Each port path, RFIO4 to RFIO7 and then RFIO2, RFIO0, RFIO1
+                // by the card type. Each port path, RFIO4 to RFIO7 and then RFIO0, RFIO1, RFIO2
                 // and RFIO3, is visited in this sequence.
                 mDut.WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS," + Convert.ToString(sig) + "Hz,1," + Power_4 + ",ZERO,1ms,50ms,IMM," + Power_4 + ",0,Internal," + Power_5 + "," + Port_Path1 + ",OFF");
                 mDut.WriteDevice("LSEQ:ACQ1:AST1:SETup .001, .002, 1," + Power_4);
