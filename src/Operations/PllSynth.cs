@@ -162,9 +162,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
 
                     if (phasedet[i] == 1)
                         phasefail[i] = 'F';
-                    // A reading only fails if it is outside both limit windows. The comparison is
+                    // A reading fails outside the limit window chosen above. The comparison is
                     // exclusive, so a value equal to a limit counts as outside.
-                    if ((measurement[i] <= ll || measurement[i] >= ul) && (measurement[i] <= ll2 || measurement[i] >= ul2))
+                    if (measurement[i] <= ll || measurement[i] >= ul)
                         tunefail[i] = 'F';
 
                     //report fails
