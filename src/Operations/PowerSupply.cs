@@ -115,11 +115,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             System.Collections.ArrayList actuals = new System.Collections.ArrayList();
             System.Collections.ArrayList results = new System.Collections.ArrayList();
             System.Collections.ArrayList resultFrom = new System.Collections.ArrayList();
-            // status and output are fixed at 13 slots and indexed by row. From a 14th row on,
-            // output[i] throws ArgumentOutOfRangeException, which the catch logs as a failure, so
-            // these sizes must grow with the CSV.
-            System.Collections.Generic.List<char> status = new System.Collections.Generic.List<char>(new char[13] { 'F', 'F', 'F', 'F', 'F', 'F', 'F', 'F', 'F', 'F', 'F', 'F', 'F' });
-            double[] d = new double[13];
+            // status and output hold one slot per row and are indexed by row.
+            System.Collections.Generic.List<char> status = new System.Collections.Generic.List<char>(new char[reqSubTests.Count]);
+            double[] d = new double[reqSubTests.Count];
             System.Collections.Generic.List<double> output = new System.Collections.Generic.List<double>(d);
 
             // Duration is timed from the start of the run only; setup time is not included.
