@@ -91,7 +91,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             int wave_level_max=8;
             int wave_level_min=3;
             List<double> freqList = new List<double>(new double[] { 0 });
-            int totalSteps = TotalTestStep * freqList.Count * sampleQty;
+            int totalSteps = TotalTestStep * freqList.Count * sampleQty * 2;
             SetProgressBarTotalSteps(totalSteps);
 
             ISequenceService seqService = (ISequenceService)GetService(typeof(ISequenceService));

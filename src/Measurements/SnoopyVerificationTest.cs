@@ -207,9 +207,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                       ((ISourceAdjustment)mDut).WriteDevice("SENS:SPEC:FREQ:SPAN 50 KHZ");
                       // For this board the sweep runs from 4850 to 5900 MHz in 100 MHz steps, so
                       // (5900 - 4850) / 100 + 1 = 11 points per port. The arrays sized earlier for
-                      // 36 points stay larger than needed. numSteps and the progress bar total
-                      // were also computed from 36 points and are not updated.
+                      // 36 points stay larger than needed; the progress bar total follows the 11.
                       points_per_port = (stop_freq - start_freq) / amp_start_freq + 1;
+                      SetProgressBarTotalSteps(points_per_port * power_levels.Count * num_ports);
                   }
                   else
                   {
