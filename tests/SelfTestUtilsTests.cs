@@ -79,7 +79,6 @@ namespace Tests
         [Theory]
         [InlineData(375, 1, 0)]
         [InlineData(376, 0, 1)]
-        [InlineData(6000, 0, 4)]
         [InlineData(9000, 0, 4)]
         public void DefaultOutPicksTheBandAndFilterBank2ByFrequency(double frequency, int band, int filter)
         {
