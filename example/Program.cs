@@ -59,9 +59,10 @@ namespace Example
             }
 
             Bench bench = new Bench(benchPath);
-            SubmoduleService.SetSubmodule("DUT", new BenchSource(bench));
+            BenchSource dut = new BenchSource(bench);
+            SubmoduleService.SetSubmodule("DUT", dut);
             SubmoduleService.SetSubmodule("ANAL", new BenchSource(bench));
-            SubmoduleService.SetSubmodule("SA", new BenchAnalyzer(bench));
+            SubmoduleService.SetSubmodule("SA", new BenchAnalyzer(bench, dut));
 
             TmrMeasurementModule algorithm = (TmrMeasurementModule)Activator.CreateInstance(chosen.Type, (IContainer)module);
             PrimaryOutcome outcome = algorithm.Run(new object[0]);

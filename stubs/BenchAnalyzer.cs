@@ -1,17 +1,26 @@
-// Stand-in for the spectrum analyzer (a device): its peak reads the bench level "SA <MHz>" for the
-// centre frequency when the bench has one, else "SA Level".
+// Stand-in for the spectrum analyzer (a device), cabled to the source's output: its peak reads the
+// level the source puts out at the centre frequency. That is the bench node "SA <MHz>" when the bench
+// has rows of that name, else "SA Level", summed like an ABUS node (Value + Gain x the latch's current
+// value), less each output attenuator step switched in: when bits 12-15 of CRFS HW_CONTROL_REG1 hold
+// 9 (OutputAttenuator mode), each clear bit n of bits 2-11 inserts the bench row "Output Attenuator n"
+// in dB. Bypass and the other modes insert none.
 using System.Globalization;
+using Agilent.Apa.MfgTools.SlugUtils;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 
 namespace Stubs.Instruments
 {
     public class BenchAnalyzer : ISpectrumAnalyzer
     {
-        private readonly Bench bench;
+        private const int OutputAttenuatorMode = 0x9;
 
-        public BenchAnalyzer(Bench bench)
+        private readonly Bench bench;
+        private readonly BenchSource source;
+
+        public BenchAnalyzer(Bench bench, BenchSource source)
         {
             this.bench = bench;
+            this.source = source;
             Preset();
         }
 
@@ -34,10 +43,16 @@ namespace Stubs.Instruments
 
         public double MeasurePeak_dBm()
         {
-            string level;
-            if (!bench.TryGetValue("SA " + CenterFrequency_MHz.ToString(CultureInfo.InvariantCulture), out level))
-                level = bench.Value("SA Level");
-            return double.Parse(level, CultureInfo.InvariantCulture);
+            string node = "SA " + CenterFrequency_MHz.ToString(CultureInfo.InvariantCulture);
+            if (bench.Rows(node).Count == 0)
+                node = "SA Level";
+            double level = source.ReadAbus(node, 1, 0, 1);
+            int register = (int)source.ReadLatch(SlugUtilities.GetNames(source).HWControlReg1);
+            if (register >> 12 == OutputAttenuatorMode)
+                for (int bit = 2; bit <= 11; bit++)
+                    if (((register >> bit) & 1) == 0)
+                        level -= bench.Number("Output Attenuator " + bit);
+            return level;
         }
     }
 }

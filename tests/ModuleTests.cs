@@ -48,7 +48,7 @@ namespace Tests
             Assert.DoesNotContain("Determining reference power point", quiet.Output);
 
             Run debugging = Run.Example(string.Concat(Enumerable.Repeat("1\n", 12)), "802", "Interactive Debug=On");
-            Assert.Contains("Determining reference power point\nMeasurement read from SA\nMeasured Value: 10.2\n", debugging.Output);
+            Assert.Contains("Determining reference power point\nMeasurement read from SA\nMeasured Value: 15.2\n", debugging.Output);
             Assert.Equal(12, Regex.Matches(debugging.Output, @"  2\) Cancel").Count);
             Assert.Equal(11, debugging.Records.Count);
         }
