@@ -109,17 +109,18 @@ namespace Tests
         [Fact]
         public void RFPathReportsEachPathRow()
         {
-            Run run = Run.Example("", "801");
-            Assert.Equal(Run.DrivingRows("RFPath"), run.Records.Select(record => record[0]));
-            Assert.Equal("Pass", run.Records[0][4]);
+            AssertRowsPass(Run.Example("", "801"), "RFPath");
         }
 
         [Fact]
         public void OutputAttenuatorsReportEachAttenuatorAgainstTheReference()
         {
-            Run run = Run.Example("", "802");
-            Assert.Equal(Run.DrivingRows("OutputAtten"), run.Records.Select(record => record[0]));
-            Assert.Contains("Bypass\tRef: 10.20\tMeas: 10.20\tDelta: 0.00", run.Output);
+            AssertRowsPass(Run.Example("", "802"), "OutputAtten");
+
+            // An 8 dB step that inserts 12 dB fails its own row alone.
+            Run wrongStep = Run.Example("", "802", Run.Bench("Output Attenuator 4,12,,"));
+            Assert.Equal(new[] { "AT5_8dB" }, wrongStep.Records.Where(record => record[4] == "Fail").Select(record => record[0]));
+            Assert.Equal("Fail", wrongStep.Outcome);
         }
 
         [Fact]
