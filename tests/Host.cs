@@ -2,9 +2,11 @@
 // prints. Writes benches that differ from the shipped one where a test needs other readings.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Stubs.Instruments;
 
 namespace Tests
@@ -63,6 +65,23 @@ namespace Tests
             {
                 Console.SetOut(output);
                 Console.SetIn(input);
+            }
+        }
+
+        /// <summary>
+        /// Runs the start on a station whose regional settings are the culture named.
+        /// </summary>
+        public static Run InCulture(string culture, Func<Run> start)
+        {
+            CultureInfo current = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
+                return start();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = current;
             }
         }
 

@@ -130,6 +130,9 @@ namespace Tests
             Assert.Equal(8 * 2 * 11 + 7 * 2 * 11, run.Records.Count);
             Assert.Contains("Progress: 176 of 176 steps", run.Output);
             Assert.Equal("Pass", run.Outcome);
+
+            // A station whose decimal separator is a comma reads the instrument's period-decimal replies alike.
+            Assert.Equal("Pass", Run.InCulture("de-DE", () => Run.Example("1\n", "850")).Outcome);
         }
 
         [Fact]
@@ -147,6 +150,9 @@ namespace Tests
             Run run = Run.Example("1\n", "852");
             Assert.Equal(24, run.Records.Count);
             Assert.Equal("Pass", run.Outcome);
+
+            // A station whose decimal separator is a comma reads the instrument's period-decimal replies alike.
+            Assert.Equal("Pass", Run.InCulture("de-DE", () => Run.Example("1\n", "852")).Outcome);
         }
 
         [Fact]
@@ -155,6 +161,9 @@ namespace Tests
             Run run = Run.Example("1\n", "853");
             Assert.Equal(24, run.Records.Count);
             Assert.Equal("Pass", run.Outcome);
+
+            // A station whose decimal separator is a comma reads the instrument's period-decimal replies alike.
+            Assert.Equal("Pass", Run.InCulture("de-DE", () => Run.Example("1\n", "853")).Outcome);
         }
 
         [Fact]
@@ -164,6 +173,9 @@ namespace Tests
             Assert.Equal(24, run.Records.Count);
             Assert.All(run.Records, record => Assert.Equal("Pass", record[4]));
             Assert.Equal("Pass", run.Outcome);
+
+            // A station whose decimal separator is a comma reads the instrument's period-decimal replies alike.
+            Assert.Equal("Pass", Run.InCulture("de-DE", () => Run.Example("1\n", "854")).Outcome);
         }
 
         [Fact]
@@ -173,6 +185,9 @@ namespace Tests
             Assert.Equal(new[] { "Blanking Delta", "Max Waveform Ampl" }, run.Records.Select(record => record[0]));
             Assert.Contains("Progress: 2 of 2 steps", run.Output);
             Assert.Equal("Pass", run.Outcome);
+
+            // A station whose decimal separator is a comma reads the instrument's period-decimal replies alike.
+            Assert.Equal("Pass", Run.InCulture("de-DE", () => Run.Example("1\n", "855")).Outcome);
         }
     }
 }

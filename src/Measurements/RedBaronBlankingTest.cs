@@ -156,11 +156,11 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 
                 //marker 1
                 mAnal.WriteDevice("CALC:PVT:MARK1:Y?");
-                AmpMax = Convert.ToDouble(mAnal.ReadDevice());                
+                AmpMax = Convert.ToDouble(mAnal.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);                
  
                 mAnal.WriteDevice("CALC:PVT:MARK1:MAX");
                 mAnal.WriteDevice("CALC:PVT:MARK1:Y?"); //Read the amplitude
-                AmpMin = Convert.ToDouble(mAnal.ReadDevice());
+                AmpMin = Convert.ToDouble(mAnal.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);
                 blankingAmp = AmpMin - AmpMax;
     
 

@@ -454,7 +454,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             val = MsgText.Substring(0, index_str);
 
                             adjlevel[j,i] = double.Parse(val, NumberStyles.AllowLeadingSign |
-                                                               NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent);
+                                                               NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
 
                             // The label is cut just after its first 'k', the one in "Loopback",
                             // and a new suffix is added. Repeated passes therefore replace the old
@@ -510,7 +510,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             val = MsgText.Substring(0, index_str);
 
                             altlevel[j, i] = double.Parse(val, NumberStyles.AllowLeadingSign |
-                                                               NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent);
+                                                               NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture);
 
                             index_str = meas.IndexOf("k");
                             meas = meas.Substring(0, index_str + 1) + " Alt Meas @Inp Ampl" + m;

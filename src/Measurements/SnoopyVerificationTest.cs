@@ -506,10 +506,10 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                               }
                               str_marker[marker_cntr] = ((ISourceAdjustment)mDut).ReadDevice().TrimEnd('\n');
                               // The marker reply is parsed without the thousands-separator and
-                              // whitespace flags, and with the current culture. A reply such as
-                              // "-2.01E+01" parses, but a reply with stray characters throws, and
-                              // that fails the whole run.
-                              marker[marker_cntr] = double.Parse(str_marker[marker_cntr], System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowExponent); 
+                              // whitespace flags, and with the invariant culture, as the instrument
+                              // replies with a period. A reply such as "-2.01E+01" parses, but a
+                              // reply with stray characters throws, and that fails the whole run.
+                              marker[marker_cntr] = double.Parse(str_marker[marker_cntr], System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowExponent, System.Globalization.CultureInfo.InvariantCulture); 
                               if (is_N6854A)
                               {
                                   // The limits are set only for the exact values -20 and -51.
@@ -543,7 +543,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                                   }
                               }
 
-                              current_value = Convert.ToDouble(str_marker[marker_cntr]);
+                              current_value = Convert.ToDouble(str_marker[marker_cntr], System.Globalization.CultureInfo.InvariantCulture);
                               bool pass_status = MiscUtils.CheckLimits(current_value, lower_limit, upper_limit);
                               StatusService.UpdateConditionStatus(this, condName, current_value, upper_limit, lower_limit, pass_status ? CalTestStatusEnum.Passed : CalTestStatusEnum.Failed);
                               // A single failing condition makes the overall result fail for good;
@@ -607,70 +607,70 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                   {
                       if (i < (points_per_port))
                       {
-                          mpad0_amp0[i] = Convert.ToDouble(str_marker[i]);
+                          mpad0_amp0[i] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                           // mpad_freq takes its frequencies from port 0's first block only. Every
                           // port and level block uses the same frequency sequence.
                           mpad_freq[i] = freq[i];
                       }
                       else if (i < (points_per_port * 2))
                       {
-                          mpad0_amp51[i - points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad0_amp51[i - points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 3))
                       {
-                          mpad1_amp0[i - 2 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad1_amp0[i - 2 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 4))
                       {
-                          mpad1_amp51[i - 3 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad1_amp51[i - 3 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 5))
                       {
-                          mpad2_amp0[i - 4 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad2_amp0[i - 4 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 6))
                       {
-                          mpad2_amp51[i - 5 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad2_amp51[i - 5 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 7))
                       {
-                          mpad3_amp0[i - 6 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad3_amp0[i - 6 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 8))
                       {
-                          mpad3_amp51[i - 7 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad3_amp51[i - 7 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 9))
                       {
-                          mpad4_amp0[i - 8 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad4_amp0[i - 8 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 10))
                       {
-                          mpad4_amp51[i - 9 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad4_amp51[i - 9 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 11))
                       {
-                          mpad5_amp0[i - 10 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad5_amp0[i - 10 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 12))
                       {
-                          mpad5_amp51[i - 11 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad5_amp51[i - 11 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 13))
                       {
-                          mpad6_amp0[i - 12 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad6_amp0[i - 12 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 14))
                       {
-                          mpad6_amp51[i - 13 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad6_amp51[i - 13 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 15))
                       {
-                          mpad7_amp0[i - 14 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad7_amp0[i - 14 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                       else if (i < (points_per_port * 16))
                       {
-                          mpad7_amp51[i - 15 * points_per_port] = Convert.ToDouble(str_marker[i]);
+                          mpad7_amp51[i - 15 * points_per_port] = Convert.ToDouble(str_marker[i], System.Globalization.CultureInfo.InvariantCulture);
                       }
                   }
 

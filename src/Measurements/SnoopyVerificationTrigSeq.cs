@@ -314,7 +314,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 			
 			        for (int i1 = 1; i1 <= 2; i1++)
 			        {
-				        val = Convert.ToDouble(strArray[idx1]);
+				        val = Convert.ToDouble(strArray[idx1], System.Globalization.CultureInfo.InvariantCulture);
 				
 				
 					        if (i1 == 1)
@@ -358,7 +358,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 		        {
 			        cnt = ii1;
 
-			        val = Convert.ToDouble(strArray2[ii1]);
+			        val = Convert.ToDouble(strArray2[ii1], System.Globalization.CultureInfo.InvariantCulture);
 			        if (cnt < 4)
 				        wave = "Source High Bias,MPA Preamp Off,Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
 			        else

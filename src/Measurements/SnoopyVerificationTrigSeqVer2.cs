@@ -335,7 +335,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             // the 24 acquisitions in the same order as the 24 source list steps,
                             // three per port. Changing NUM_PORT_TEST or NUM_ACQ without changing
                             // STEPS and the step tables breaks this alignment or overruns output.
-                            val = Convert.ToDouble(output[count]);
+                            val = Convert.ToDouble(output[count], System.Globalization.CultureInfo.InvariantCulture);
 
                             // The three acquisitions of a port map onto the three source steps of
                             // that port: the highBias level, then high, then low. Each limit

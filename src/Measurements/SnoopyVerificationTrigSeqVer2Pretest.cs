@@ -235,7 +235,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     // the analyzer measured, in dB. For example, a -21 dBm request read back as
                     // -22.5 gives +1.5. Only three entries exist, so this loop must run exactly
                     // PortCount times.
-                    BiasVal[i_mps_cwsig] = Convert.ToDouble(i_str) - Convert.ToDouble(mps_cw_level[i_mps_cwsig]);
+                    BiasVal[i_mps_cwsig] = Convert.ToDouble(i_str) - Convert.ToDouble(mps_cw_level[i_mps_cwsig], System.Globalization.CultureInfo.InvariantCulture);
                     i_mps_cwsig++;
 
 
@@ -422,7 +422,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     // level. Acquisitions repeat the pattern Power_3, Power_1, Power_2, which
                     // matches the order BiasVal was filled, so index 0 is -21, 1 is -20 and 2 is
                     // -55. Reordering either list breaks this pairing.
-                    Amplitude[Freq] = Convert.ToString(Convert.ToDouble(diffmap) + BiasVal[i_mps_cwsig]);
+                    Amplitude[Freq] = Convert.ToString(Convert.ToDouble(diffmap, System.Globalization.CultureInfo.InvariantCulture) + BiasVal[i_mps_cwsig]);
 
                     i_mps_cwsig++;
                     
