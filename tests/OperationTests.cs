@@ -1,5 +1,6 @@
 // One test for each operation, run through the start on the shipped driving files and the shipped
 // bench, or on a bench written for the test.
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -80,6 +81,24 @@ namespace Tests
             // A node whose trace leaves its band fails the operation.
             Run offTrace = Run.Example("", "400", Run.Bench("ABUS_Q_N", "ABUS_Q_N,0.2,,"));
             Assert.Equal("Fail", offTrace.Outcome);
+
+            // Trace limits below zero, on nodes that read below zero, keep their band around the limit.
+            string drivingFile = Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "csv", "ModulatorLeveling.csv");
+            string shipped = File.ReadAllText(drivingFile);
+            try
+            {
+                File.WriteAllText(drivingFile, "Test Name,Latch,Min,Max,Step,Detection Nodes,Trace Limit,Limit Margin\n" +
+                    "LO Level DAC,CRFS PRESTO_LO_LEVEL_DAC,0,30000,10000,ABUS_I_P;ABUS_I_N;ABUS_Q_P;ABUS_Q_N,-0.5;-0.4;-0.3;-0.2,10;10;10;10\n");
+                Run belowZero = Run.Example("", "400", Run.Bench("CRFS PRESTO_I_P_OFFSET_DAC,0,,", "CRFS PRESTO_I_N_OFFSET_DAC,0,,",
+                                                                 "CRFS PRESTO_Q_P_OFFSET_DAC,0,,", "CRFS PRESTO_Q_N_OFFSET_DAC,0,,"));
+                Assert.Equal(16, belowZero.Records.Count);
+                Assert.All(belowZero.Records, record => Assert.Equal("Pass", record[4]));
+                Assert.Equal("Pass", belowZero.Outcome);
+            }
+            finally
+            {
+                File.WriteAllText(drivingFile, shipped);
+            }
         }
 
         [Fact]

@@ -126,22 +126,23 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         }
 
         /// <summary>
-        /// Scales each limit by p percent of its own margin: limit 10, margin 5, p = -1 gives 9.5;
-        /// p = 1 gives 10.5. limitMargin must hold at least as many entries as vTraceLimit.
+        /// Moves each limit by p times its margin percent of its size: limit 10, margin 5, p = -1
+        /// gives 9.5 and p = 1 gives 10.5; limit -10 gives -10.5 and -9.5. limitMargin must hold at
+        /// least as many entries as vTraceLimit.
         /// </summary>
         private double[] GenerateLimit(ArrayList vTraceLimit, ArrayList vLimitMargin, int p)
         {
             double[] traceLimit = SelfTestUtils.ConvertArrayListToDouble(vTraceLimit);
             double[] limitMargin = SelfTestUtils.ConvertArrayListToDouble(vLimitMargin);
             for (int i = 0; i < traceLimit.Length; i++)
-                traceLimit[i] = traceLimit[i] * (1 + p * limitMargin[i] * 0.01);
+                traceLimit[i] = traceLimit[i] + p * Math.Abs(traceLimit[i]) * limitMargin[i] * 0.01;
 
 
             return traceLimit;
         }
 
         /// <summary>
-        /// Fails if any point lies on or outside the band limit*(1 ± margin%), so a point equal to
+        /// Fails if any point lies on or outside the band limit ± |limit|*margin%, so a point equal to
         /// a band edge fails. aTrace must be at least as long as the limit list; with an empty list
         /// the result is 'P'.
         /// </summary>
@@ -154,10 +155,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             char status = 'P';
             for (int i = 0; i < traceLimit.Length; i++)
             {
-                   // For a negative limit the lower and upper products swap, and the band then
-                   // catches every point.
-                   if (  (aTrace[i] <= traceLimit[i] * (1 - limitMargin[i] * 0.01))
-                      || (aTrace[i] >= traceLimit[i] *  (1 + limitMargin[i] * 0.01))
+                   if (  (aTrace[i] <= traceLimit[i] - Math.Abs(traceLimit[i]) * limitMargin[i] * 0.01)
+                      || (aTrace[i] >= traceLimit[i] + Math.Abs(traceLimit[i]) * limitMargin[i] * 0.01)
                       )
                       status = 'F';
             }
