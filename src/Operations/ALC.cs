@@ -63,8 +63,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             base.SetProgressBarTotalSteps(reqSubTests.Count);
             string PADBtestname, PADBunit, xaxis, latch, onoff, units;
             double uncty, upper, lower;
-            // A row whose name matches no case below is judged on the value left by the previous
-            // subtest, or on -200 if it is the first row.
+            // A row whose name matches no case below throws and fails that row.
             double measuredValue = -200;
             double[] arrayval;
             // Holds one 'P' or 'F' result per row, indexed the same way as reqSubTests.
@@ -169,6 +168,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                                     double measurement7 = SelfTestUtils.ReadAndAverage("ABUS_ALC_LOG_DET", mDut);
                                     measuredValue = measurement6 - measurement7;
                                     break;
+                        default:
+                                    throw new ArgumentException("No subtest named " + subtestObj);
                         }
                         // The pass/fail test is left to CheckWithinLimits. Any result other than
                         // 'P' is reported as Fail and marks the whole module Failed.

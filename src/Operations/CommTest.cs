@@ -50,8 +50,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         public override PrimaryOutcome UserRun(Object[] vars)
         {
             SetProgressBarTotalSteps(reqSubTests.Count);
-            // Declared outside the loop, so a test name with no matching latch reuses the previous
-            // reading, or 0 for the first.
+            // Declared outside the loop; a test name with no matching latch throws and fails its
+            // row.
             int source = 0;
             double minVersion;
 
@@ -76,7 +76,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                             source = (int)((ISourceAdjustment)mDut).ReadLatch("CRFS FPGA_CODE_REV");
                             break;
                         default:
-                            break;
+                            throw new ArgumentException("No subtest named " + testname);
                     }
 
                     // A reading equal to the minimum passes; for example, revision 12 against

@@ -69,8 +69,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             double Lower_Limit;
             double Upper_Limit;
 
-            // These keep their values across iterations. A key that matches no case is judged and
-            // logged on the previous sub-test's numbers, or on 0.0 for the first.
+            // These keep their values across iterations. A key that matches no case throws and
+            // fails that sub-test.
             double measurement = 0.0;
             double measurement1 = 0.0;
             double logAmp = 0.0;
@@ -159,6 +159,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                             // With g[3] = -25.0 and g[4] = -10.0, logAmp is 15.0.
                             logAmp = measurement1 - measurement;
                             break;
+                        default:
+                            throw new ArgumentException("No subtest named " + KeyName);
                     }
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Detailed, KeyName + " : ((" + measurement1.ToString("F2") + ") - (" + measurement.ToString("F2") + ")) = " + logAmp.ToString("F2"));
                     // Both limits are exclusive: a value exactly equal to either limit fails.

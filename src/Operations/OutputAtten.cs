@@ -165,6 +165,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                             outvalue = scalar_Ref - measvalue;                            
                             SelfTestMeasurementModule.Debugging(subTest, 2, "SA", scalar_Ref, measvalue, outvalue, "Reference point - power measured through bypass path", lowerLimits, upperLimits);
                             break;
+                        default:
+                            throw new ArgumentException("No subtest named " + subTest);
                     }
                     if (outvalue < upperLimits && outvalue > lowerLimits)
                     {

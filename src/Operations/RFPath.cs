@@ -195,6 +195,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                             measuredValue = Math.Abs(m1 - m2);   
                             SelfTestMeasurementModule.Debugging(subtestObj, 2, "SA", m1, m2, measuredValue, "", lower, upper);
                             break;
+                        default:
+                            throw new ArgumentException("No subtest named " + subtestObj);
                     }
                     subtestPassFail = 'F';
                     // Both limits are exclusive, so a value exactly equal to either limit fails.
