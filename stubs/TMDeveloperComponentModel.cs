@@ -7,7 +7,6 @@ namespace Agilent.TMDeveloper.ComponentModel
     public enum ResourceKind
     {
         Submodule,
-        Submodel,
         RfSourceReference,
         MeasurementDriver
     }

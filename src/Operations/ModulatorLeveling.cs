@@ -30,7 +30,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         private CSVDrivingData configPadB;
         private ArrayList reqSubTests;
 
-        [Resource(ResourceKind.Submodel, "SA")]
+        [Resource(ResourceKind.Submodule, "SA")]
         private ISpectrumAnalyzer sa;
 
         public ModulatorLeveling(IContainer container) : base(container)
