@@ -13,7 +13,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 
 using Module    = Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
 using SelfTest  = Agilent.CalTest.Modules.CRFSourceSelfTest.Operations;
-using TestLlibrary = Agilent.SAFaultDetectives.TestLib;
+using TestLibrary = Agilent.SAFaultDetectives.TestLib;
 using System.Reflection;
 
 namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
@@ -26,8 +26,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
     [System.ComponentModel.DesignerCategory("Code")]
     internal class CommTest : SelfTestMeasurementModule
     {
-        TestLlibrary.CSVDrivingData drivingdata;
-        TestLlibrary.CSVDrivingData configPadB;
+        TestLibrary.CSVDrivingData drivingdata;
+        TestLibrary.CSVDrivingData configPadB;
         System.Collections.ArrayList reqSubTests;
 
         /// <summary>
@@ -42,8 +42,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             base.UserSetup();
             Status = PrimaryOutcome.Passed;
 
-            drivingdata = new TestLlibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\CommunicationTest.csv");
-            configPadB = new TestLlibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");
+            drivingdata = new TestLibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\CommunicationTest.csv");
+            configPadB = new TestLibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");
             reqSubTests = drivingdata.GetKeyDataList();
         }
 

@@ -7,7 +7,7 @@ using Agilent.Apa.MfgTools.MfgUtils;
 using Spex = Agilent.Etms.MeasurementDrivers.Interfaces.ISpectrumAnalyzer;
 using Module = Agilent.CalTest.Modules.CRFSourceSelfTest.Utilities;
 using SelfTest = Agilent.CalTest.Modules.CRFSourceSelfTest.Operations;
-using TestLlibrary = Agilent.SAFaultDetectives.TestLib;
+using TestLibrary = Agilent.SAFaultDetectives.TestLib;
 
 namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
 {
@@ -19,8 +19,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
     [CalTestAlgorithm(600, "Filter Bank 2", OperationType = OperationTypeEnum.CalibrationAlgorithm)]
     internal class FilterBank2 : SelfTestMeasurementModule
     {
-        TestLlibrary.CSVDrivingData drivingdata;
-        TestLlibrary.CSVDrivingData configPadB;
+        TestLibrary.CSVDrivingData drivingdata;
+        TestLibrary.CSVDrivingData configPadB;
         System.Collections.ArrayList reqSubTests, subStatus;
         [Resource(ResourceKind.Submodule, "SA")]
         Spex sa;
@@ -46,8 +46,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             // The step starts as passed; only a later failing check can turn it to failed.
             Status = PrimaryOutcome.Passed;
 
-            drivingdata = new TestLlibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\FilterBank2.csv");
-            configPadB = new TestLlibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");
+            drivingdata = new TestLibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\FilterBank2.csv");
+            configPadB = new TestLibrary.CSVDrivingData(Module.SelfTestUtils.WorkingDirectory + "\\csv\\config_PADB.csv");
             subStatus = new System.Collections.ArrayList();
             
             // Each key in the CSV is one sub-test to run, in file order.
