@@ -117,8 +117,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 int sweepPower = 1;
                 string[] selMeasVecStr = new string[(freqEndPoint - freqStartPoint)];
                 string[] selMeasVec = new string[2000];
-                double AmpMax = 100;
-                double AmpMin = -100;
+                double AmpBlanked = 100;
+                double AmpPeak = -100;
                 double blankingAmp = 0;
                 int burstWidth = 5;// 5 u Second
 
@@ -156,12 +156,12 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 
                 //marker 1
                 mAnal.WriteDevice("CALC:PVT:MARK1:Y?");
-                AmpMax = Convert.ToDouble(mAnal.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);                
+                AmpBlanked = Convert.ToDouble(mAnal.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);                
  
                 mAnal.WriteDevice("CALC:PVT:MARK1:MAX");
                 mAnal.WriteDevice("CALC:PVT:MARK1:Y?"); //Read the amplitude
-                AmpMin = Convert.ToDouble(mAnal.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);
-                blankingAmp = AmpMin - AmpMax;
+                AmpPeak = Convert.ToDouble(mAnal.ReadDevice(), System.Globalization.CultureInfo.InvariantCulture);
+                blankingAmp = AmpPeak - AmpBlanked;
     
 
 
@@ -180,7 +180,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     {
                         testName = string.Format("Max Waveform Ampl",
                        Convert.ToString(sweepFreqInterval), freqStartPoint);
-                        meas = AmpMin;
+                        meas = AmpPeak;
                         upper = wave_level_max;
                         lower = wave_level_min;
                         
