@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                     drivingdata.GetData(KeyLabel, "Units", out units);
                     drivingdata.GetData(KeyLabel, "Detection Node", out det_node);
                     drivingdata.GetData(KeyLabel, "Abus Scaling Factor", out scaling);
-                    int dull = 0;
+                    int interrupts = 0;
 
                     // On the new VCO the tune voltage sits higher, so the newVCO limits replace
                     // the standard ones for logging and status.
@@ -151,11 +151,11 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
 
                     // This runs right after the latches are cleared, so only interrupts raised
                     // since the frequency write are seen.
-                    dull = (int)mDut.ReadLatch("CRFS INT_ALL");
+                    interrupts = (int)mDut.ReadLatch("CRFS INT_ALL");
                     measurement[i] = SelfTestUtils.ReadAndAverage(det_node, mDut);
                     // Bit 3 of the interrupt latch is the phase-detector flag. For example, 0x0C
                     // gives (12 & 8) >> 3 = 1, which is a phase fail.
-                    phasedet[i] = ((dull & 8) >> 3);
+                    phasedet[i] = ((interrupts & 8) >> 3);
 
                     tunefail[i] = 'P';
                     phasefail[i] = 'P';
@@ -200,9 +200,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             // means the new VCO. For example, 11.5 gives a distance of 2.7 from 14.2 against 0.57
             // from 10.93, so the result is true.
             mDut.SynthFrequency_MHz = 5750;
-            double LL =  SelfTestUtils.ReadAndAverage("ABUS_VCO_VTUNE", mDut);
+            double vtune = SelfTestUtils.ReadAndAverage("ABUS_VCO_VTUNE", mDut);
 
-            if (Math.Abs(LL - 14.2) > Math.Abs(LL - 10.93))
+            if (Math.Abs(vtune - 14.2) > Math.Abs(vtune - 10.93))
                 return true;
 
             return false;
