@@ -62,14 +62,14 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
         public override PrimaryOutcome UserRun(object[] vars)
         {
             bool success = true;
-            double tempc = 0;
-            double Tempd = 0;
-            double Tempe = 0;
-            string diffmap;
+            double upperLimit = 0;
+            double reading = 0;
+            double lowerLimit = 0;
+            string reply;
             int PortCount = 3;
             int targetsweeps = 8;
-            bool clientok = false;
-            DateTime Runtime = System.DateTime.Now;
+            bool readingPassed = false;
+            DateTime startTime = System.DateTime.Now;
             // There are 24 slots, one per reading, but only the first PortCount are filled by the
             // level measurements below.
             string[] mps_cw_level = new string[targetsweeps * PortCount];
@@ -78,16 +78,16 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             // measured.
             double[] BiasVal = Enumerable.Repeat(0d, PortCount).ToArray();
 
-            int Freq;
-            string strresult=null;
+            int acq;
+            string condName=null;
             string[] Amplitude=new string[24];
             int Index;
 
-            int i_loop1 = 0;
+            int commaIndex = 0;
             uint sig = 2000000000;
             int watchdog = 0;
-            string i_str;
-            i_str = "";
+            string requestedLevel;
+            requestedLevel = "";
             string Tempstr = null;
 
             string Port_Path = null;
@@ -145,7 +145,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 // switches.
                 mDut.TimeOut_ms = 120000;
                 mDut.WriteDevice("INST:SEL SA;*OPC?");
-                diffmap = mDut.ReadDevice().TrimEnd('\n');
+                reply = mDut.ReadDevice().TrimEnd('\n');
 
                 mDut.WriteDevice("SOUR:LIST:MPAD:PORT:OUTP:BITM:MODE FIXED");  //configure port bitmap as fixed
                 mDut.WriteDevice(":SOURce:LIST OFF");
@@ -199,8 +199,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             mDut.WriteDevice("SERV:POW:FEND:GAIN 0");                            //sset source gain
                         mDut.WriteDevice("MPAD:GAIN OFF");
                         mDut.WriteDevice("INIT;*OPC?");                                  //trigger single sweep mode operation
-                        diffmap = mDut.ReadDevice().TrimEnd('\n');  
-                        i_str = Power_3;
+                        reply = mDut.ReadDevice().TrimEnd('\n');  
+                        requestedLevel = Power_3;
                        
                     }
 
@@ -212,8 +212,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                                 mDut.WriteDevice("SERV:POW:FEND:GAIN 8");
                             mDut.WriteDevice("MPAD:GAIN ON");
                             mDut.WriteDevice("INIT;*OPC?");                                  //trigger single sweep mode operation
-                            diffmap = mDut.ReadDevice().TrimEnd('\n');  
-                            i_str = Power_1;
+                            reply = mDut.ReadDevice().TrimEnd('\n');  
+                            requestedLevel = Power_1;
                         }
 
                         else
@@ -223,8 +223,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                                 mDut.WriteDevice("SERV:POW:FEND:GAIN 8");
                             mDut.WriteDevice("MPAD:GAIN ON");
                             mDut.WriteDevice("INIT;*OPC?");                                  //trigger single sweep mode operation
-                            diffmap = mDut.ReadDevice().TrimEnd('\n');  
-                            i_str = Power_2; 
+                            reply = mDut.ReadDevice().TrimEnd('\n');  
+                            requestedLevel = Power_2; 
                     
                         }
 
@@ -235,7 +235,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     // the analyzer measured, in dB. For example, a -21 dBm request read back as
                     // -22.5 gives +1.5. Only three entries exist, so this loop must run exactly
                     // PortCount times.
-                    BiasVal[i_mps_cwsig] = Convert.ToDouble(i_str) - Convert.ToDouble(mps_cw_level[i_mps_cwsig], System.Globalization.CultureInfo.InvariantCulture);
+                    BiasVal[i_mps_cwsig] = Convert.ToDouble(requestedLevel) - Convert.ToDouble(mps_cw_level[i_mps_cwsig], System.Globalization.CultureInfo.InvariantCulture);
                     i_mps_cwsig++;
 
 
@@ -243,7 +243,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
                 // Config seqan card to check Port Trig In loopback
                 mDut.WriteDevice("INST:SEL SEQAN;*OPC?");
-                diffmap = mDut.ReadDevice();
+                reply = mDut.ReadDevice();
 
                 // Port Path configuration for CW Measurement
                 mDut.WriteDevice("INIT:CONT OFF");
@@ -376,7 +376,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 // the sequence is started.
                 mDut.WriteDevice("*OPC?");
 
-                diffmap = mDut.ReadDevice();
+                reply = mDut.ReadDevice();
 
 
                 // This fixed pause comes before the sequence is triggered.
@@ -384,34 +384,34 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 mDut.WriteDevice("INIT:LSEQ");
 
                 mDut.WriteDevice("STAT:OPER:COND?");                              //query LSEQ if sweep in progress
-                diffmap = mDut.ReadDevice();
+                reply = mDut.ReadDevice();
 
                 // This polls the operation condition until it reports 0, meaning the sequence is
                 // idle. It is capped at 100000 queries so that a stuck sequence ends with an
                 // exception instead of hanging the test.
-                while (diffmap.TrimEnd('\n') != "0" && watchdog < 100000)
+                while (reply.TrimEnd('\n') != "0" && watchdog < 100000)
                 {
                     watchdog++;
                     mDut.WriteDevice("STAT:OPER:COND?");
-                    diffmap = mDut.ReadDevice();
+                    reply = mDut.ReadDevice();
                 }
 
                 // If the watchdog ran out, the run is failed here instead of fetching partial
                 // results.
-                if (diffmap.TrimEnd('\n') != "0")
+                if (reply.TrimEnd('\n') != "0")
                     throw new Exception("Sequence has not completed");
 
                
                 i_mps_cwsig = 0;
 
-                for (Freq = 0; Freq < 24; Freq++)
+                for (acq = 0; acq < 24; acq++)
                 {
-                     mDut.WriteDevice("FETCH:LSEQ:ACQ" + Convert.ToString(Freq + 1) + "?");
-                    diffmap = mDut.ReadDevice();
+                     mDut.WriteDevice("FETCH:LSEQ:ACQ" + Convert.ToString(acq + 1) + "?");
+                    reply = mDut.ReadDevice();
                     for (Index = 0; Index <= 10; Index++)
                     {
-                        i_loop1 = diffmap.IndexOf(",");
-                        diffmap = diffmap.Substring(i_loop1 + 1);
+                        commaIndex = reply.IndexOf(",");
+                        reply = reply.Substring(commaIndex + 1);
                     }
                     // The cycle of three resets here, before the lookup, so that the fourth
                     // acquisition uses BiasVal[0] again.
@@ -422,7 +422,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     // level. Acquisitions repeat the pattern Power_3, Power_1, Power_2, which
                     // matches the order BiasVal was filled, so index 0 is -21, 1 is -20 and 2 is
                     // -55. Reordering either list breaks this pairing.
-                    Amplitude[Freq] = Convert.ToString(Convert.ToDouble(diffmap, System.Globalization.CultureInfo.InvariantCulture) + BiasVal[i_mps_cwsig]);
+                    Amplitude[acq] = Convert.ToString(Convert.ToDouble(reply, System.Globalization.CultureInfo.InvariantCulture) + BiasVal[i_mps_cwsig]);
 
                     i_mps_cwsig++;
                     
@@ -438,52 +438,52 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                         // Amplitude is read in the same order it was filled. i_mps_cwsig runs from
                         // 0 to 23 across 8 port pairs times 3 levels, and the limit branch chosen
                         // by j_loop1 must match the source level of that step.
-                        Tempd = Convert.ToDouble(Amplitude[i_mps_cwsig]);
+                        reading = Convert.ToDouble(Amplitude[i_mps_cwsig]);
                         if (j_loop1 % PortCount == 1)
                         {
                             // Pairs 0 to 3 are reported as Chan n to Chan n+4 and pairs 4 to 7 as
                             // Chan n to Chan n-4, which matches the four loopback cables the
                             // operator connected.
                             if(Index<4)
-                                strresult = "Source High Bias,MPA Preamp Off, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index + 4);
+                                condName = "Source High Bias,MPA Preamp Off, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index + 4);
                             else
-                                strresult = "Source High Bias,MPA Preamp Off, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index - 4);
+                                condName = "Source High Bias,MPA Preamp Off, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index - 4);
 
                             // Limits are the requested level ±7 dB. For Power_3 = -21 that gives a
                             // window from -28 to -14.
-                            tempc = Convert.ToDouble(Power_3) + 7;
-                            Tempe = Convert.ToDouble(Power_3) - 7;
+                            upperLimit = Convert.ToDouble(Power_3) + 7;
+                            lowerLimit = Convert.ToDouble(Power_3) - 7;
                         }
                         else
                             if (j_loop1 % PortCount == 2)
                             {
                                 if (Index < 4)
-                                    strresult = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index + 4);
+                                    condName = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index + 4);
                                 else
-                                    strresult = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index - 4);
+                                    condName = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index - 4);
 
-                                 tempc = Convert.ToDouble(Power_1) + 7;
-                                 Tempe = Convert.ToDouble(Power_1) - 7;
+                                 upperLimit = Convert.ToDouble(Power_1) + 7;
+                                 lowerLimit = Convert.ToDouble(Power_1) - 7;
                             }
 
                             else
                             {
                                 if (Index < 4)
-                                    strresult = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index + 4);
+                                    condName = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index + 4);
                                 else
-                                    strresult = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index - 4);
+                                    condName = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(Index) + " to Chan " + Convert.ToString(Index - 4);
 
-                                tempc = Convert.ToDouble(Power_2) + 7;
-                                Tempe = Convert.ToDouble(Power_2) - 7;
+                                upperLimit = Convert.ToDouble(Power_2) + 7;
+                                lowerLimit = Convert.ToDouble(Power_2) - 7;
                             }
                         i_mps_cwsig++;
 
-                         clientok = MiscUtils.CheckLimits(Tempd, Tempe, tempc);
-                        StatusService.UpdateConditionStatus(this, strresult, Tempd, tempc, Tempe,
-                            clientok ? CalTestStatusEnum.PASS : CalTestStatusEnum.FAIL);
+                         readingPassed = MiscUtils.CheckLimits(reading, lowerLimit, upperLimit);
+                        StatusService.UpdateConditionStatus(this, condName, reading, upperLimit, lowerLimit,
+                            readingPassed ? CalTestStatusEnum.PASS : CalTestStatusEnum.FAIL);
                         // A single failing reading makes the whole module fail, but every
                         // remaining reading is still checked and reported.
-                        success = success && clientok;
+                        success = success && readingPassed;
                     // The pause check and progress update run once per reading, 24 times in all.
                     PauseService.Check(this);
                     IncrementProgress();
@@ -507,7 +507,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             // This is reached on cancel, on error and on normal completion, so a final status is
             // always reported.
             UpdateStatus(success); // Final status update
-            TimeSpan TestSpan = System.DateTime.Now - Runtime;
+            TimeSpan TestSpan = System.DateTime.Now - startTime;
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.MODULE, "Test Duration: " + TestSpan.ToString());
             return Status;
 
