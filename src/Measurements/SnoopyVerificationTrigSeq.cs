@@ -56,7 +56,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
         {
             double val, plim, nlim;
             bool opresult;
-            string wave;
+            string condName;
 
             int num_of_sweeps = 3;
             int y = 8;
@@ -73,7 +73,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 	        int x,i;
 	        int cnt = 0;
 	        uint SA = 2000000000;
-	        int kk=0;
+	        int commaIndex=0;
 	        string meas = null;
 
 	        string highbias="-20";
@@ -215,8 +215,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 			
 			        for (i = 0; i <= 10; i++)
 			        {
-				        kk = meas.IndexOf(",");
-				        meas = meas.Substring(kk + 1);
+				        commaIndex = meas.IndexOf(",");
+				        meas = meas.Substring(commaIndex + 1);
 			        }
 			        strArray[x] = meas;
 		        }
@@ -297,8 +297,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 			
 			        for (i = 0; i <= 10; i++)
 			        {
-				        kk = meas.IndexOf(",");
-				        meas = meas.Substring(kk + 1);
+				        commaIndex = meas.IndexOf(",");
+				        meas = meas.Substring(commaIndex + 1);
 			        }
 			        strArray2[x] = meas;
 		        }
@@ -322,9 +322,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 						        // Paths 0..3 are labelled as going to cnt+4 and paths 4..7 to
 						        // cnt-4, matching the four cables in the prompt.
 						        if (cnt < 4)
-							        wave = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
+							        condName = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
 						        else
-							        wave = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt - 4);
+							        condName = "Source High Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt - 4);
 						        // Limits are ±1.5 dB around the nominal source level: high bias
 						        // -20 gives -21.5 to -18.5, low bias -55 gives -56.5 to -53.5.
 						        plim = Convert.ToDouble(highbias) + 1.5;
@@ -333,15 +333,15 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 					        else
 					        {
 						        if (cnt < 4)
-							        wave = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
+							        condName = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
 						        else
-							        wave = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt - 4);
+							        condName = "Source Low Bias,MPA Preamp On, Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt - 4);
 						        plim = Convert.ToDouble(lowbias) + 1.5;
 						        nlim = Convert.ToDouble(lowbias) - 1.5;
 					        }
 					        idx1++;
 					        opresult = MiscUtils.CheckLimits(val, nlim, plim);
-					        this.StatusService.UpdateConditionStatus(this, wave, val, plim, nlim, opresult ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
+					        this.StatusService.UpdateConditionStatus(this, condName, val, plim, nlim, opresult ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
 
 					        // Once any path fails, overAll stays false; every path is still
 					        // checked and reported.
@@ -360,15 +360,15 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
 			        val = Convert.ToDouble(strArray2[ii1], System.Globalization.CultureInfo.InvariantCulture);
 			        if (cnt < 4)
-				        wave = "Source High Bias,MPA Preamp Off,Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
+				        condName = "Source High Bias,MPA Preamp Off,Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt + 4);
 			        else
-				        wave = "Source High Bias,MPA Preamp Off,Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt - 4);
+				        condName = "Source High Bias,MPA Preamp Off,Chan " + Convert.ToString(cnt) + " to Chan " + Convert.ToString(cnt - 4);
 			        // highbiasLIM is -21, so the preamp-off limits are -22.5 to -19.5 dB.
 			        plim = Convert.ToDouble(highbiasLIM) + 1.5;
 			        nlim = Convert.ToDouble(highbiasLIM) - 1.5;
 
 			        opresult = MiscUtils.CheckLimits(val, nlim, plim);
-			        this.StatusService.UpdateConditionStatus(this, wave, val, plim, nlim, opresult ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
+			        this.StatusService.UpdateConditionStatus(this, condName, val, plim, nlim, opresult ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
 
 			        overAll = (overAll && opresult ? true : false);
 			        PauseService.Check(this);

@@ -69,7 +69,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 		    string[] perfMeasLabel = new string[NUM_PORT_TEST * NUM_ACQ];
 		    string[] perfUnits = new string[NUM_PORT_TEST * NUM_ACQ];
             int count = 0;
-            int paths = 0;
+            int commaIndex = 0;
             string results = null;
             string[] output = new string[24];
             int index;
@@ -109,11 +109,11 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
 		    // seqService is used without a null check, so the host must provide ISequenceService.
 		    ISequenceService  seqService = (ISequenceService) this.GetService(typeof(ISequenceService)); 
-            string ErrMessage = "Using qty. 4 of part number 5062-6681:\n" + "1)  Connect Port 0 to Port 4\n"  + "2)  Connect Port 1 to Port 5\n"  + "3)  Connect Port 2 to Port 6\n" +  "4)  Connect Port 3 to Port 7\n" +  "5)  Connect Trig 1,2 Out E6607 to Trig 1,2 In E6617" ;
+            string prompt = "Using qty. 4 of part number 5062-6681:\n" + "1)  Connect Port 0 to Port 4\n"  + "2)  Connect Port 1 to Port 5\n"  + "3)  Connect Port 2 to Port 6\n" +  "4)  Connect Port 3 to Port 7\n" +  "5)  Connect Trig 1,2 Out E6607 to Trig 1,2 In E6617" ;
 
 			// A return value of 2 is treated as Cancel on the cabling prompt. Any other value runs
 			// the test, and Cancel marks it failed without touching the instrument.
-			if (seqService.PopupDialogBox(ErrMessage, "OK", "Cancel", "", "", "") != 2)
+			if (seqService.PopupDialogBox(prompt, "OK", "Cancel", "", "", "") != 2)
 			{
 				try
 				{
@@ -311,8 +311,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 		                results = ((ISourceAdjustment) mDut).ReadDevice();
 				for (index=0;index<11;index++)
 				{
-					paths = results.IndexOf(",");
-					results = results.Substring(paths+1);
+					commaIndex = results.IndexOf(",");
+					results = results.Substring(commaIndex+1);
 				}
 				output[test] = results;
                       
