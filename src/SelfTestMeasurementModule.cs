@@ -100,7 +100,6 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest
             string prompt1 = "";
             string prompt2 = "";
             string prompt3 = "";
-            int debugResponse = 5;
 
             if(SelfTestUtils.InteractiveDebuggingStatus == "On")
             {
@@ -115,8 +114,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest
                 else
                     prompt1 = "Invalid test step";
 
-                // The reply from the prompt is stored but not used after this point.
-                debugResponse = SelfTestUtils.DebugPrompt(subTestName, prompt1 + prompt2 + prompt3);
+                SelfTestUtils.DebugPrompt(subTestName, prompt1 + prompt2 + prompt3);
             }
         }
         public static void Debugging(string subTestName, int subTestStep, string measurementSource, double measurement1)

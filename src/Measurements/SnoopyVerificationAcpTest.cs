@@ -313,7 +313,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             MsgText = result.TrimEnd('\n');
 
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_0123_ALL'");
-                            mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8737")));
+                            mDut.WriteDevice("SERV:LATC:VAL 8737");
                             mDut.WriteDevice("SERV:LATC:LOCK ON");
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_0123_ALL';VAL?");
                             string result1 = mDut.ReadDevice();
@@ -331,7 +331,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             {
                                 mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_0123_ALL'");
                                 mDut.WriteDevice("SERV:LATC:LOCK OFF");                        
-                                mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8737")));
+                                mDut.WriteDevice("SERV:LATC:VAL 8737");
                                 mDut.WriteDevice("SERV:LATC:LOCK ON");
                             }
 
@@ -351,7 +351,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             {
                                 mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_0123_ALL'");
                                 mDut.WriteDevice("SERV:LATC:LOCK OFF");                        
-                                mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8737")));
+                                mDut.WriteDevice("SERV:LATC:VAL 8737");
                                 mDut.WriteDevice("SERV:LATC:LOCK ON");
                             }
                             meas = "CH0 ACP Internal Loopback";
@@ -364,7 +364,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             mDut.WriteDevice("MPAD:PORT:OUTPut:BITMap " +  Convert.ToString(Math.Pow(2, Convert.ToInt16(port))));
                             mDut.WriteDevice("MPAD:PORT:INP RFIO" + port);
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_4567_ALL'");
-                            mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8737")));
+                            mDut.WriteDevice("SERV:LATC:VAL 8737");
                             mDut.WriteDevice("SERV:LATC:LOCK ON");
                             meas = "CH4 ACP Internal Loopback";
                         }
@@ -378,10 +378,10 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             mDut.WriteDevice("MPAD:PORT:INP RFIO" + port);
                             mDut.WriteDevice("INIT");
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_0123_ALL'");
-                            mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8739")));
+                            mDut.WriteDevice("SERV:LATC:VAL 8739");
                             mDut.WriteDevice("SERV:LATC:LOCK ON");
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_4567_ALL'");
-                            mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8746")));
+                            mDut.WriteDevice("SERV:LATC:VAL 8746");
                             mDut.WriteDevice("SERV:LATC:LOCK ON");
                             meas = "CH0 ACP External Loopback";
                         }
@@ -396,18 +396,17 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                             mDut.WriteDevice("INIT");
 
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_0123_ALL'");
-                            mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8746")));
+                            mDut.WriteDevice("SERV:LATC:VAL 8746");
                             mDut.WriteDevice("SERV:LATC:LOCK ON");
                             mDut.WriteDevice("SERV:LATC:SEL 'RFIO8 PORT_SWITCHES_4567_ALL'");
-                            mDut.WriteDevice("SERV:LATC:VAL " + Convert.ToString(int.Parse("8739")));
+                            mDut.WriteDevice("SERV:LATC:VAL 8739");
                             mDut.WriteDevice("SERV:LATC:LOCK ON");
                             meas = "CH4 ACP External Loopback";
                         }
 
 
-                        foreach (double k in pl)
+                        foreach (double m in pl)
                         {
-                            double m = (double)k;
                             // The list holds whole numbers, so the conversion is exact. The int
                             // copy drives the limit selection below.
                             pwr_index[i] = Convert.ToInt16(m);

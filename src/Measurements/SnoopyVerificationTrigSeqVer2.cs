@@ -143,7 +143,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
                         ((ISourceAdjustment) mDut).WriteDevice("MPAD 1");
 
-                        ((ISourceAdjustment) mDut).WriteDevice("SOUR:POW:LEV:IMM:AMPL "+Convert.ToString(high));
+                        ((ISourceAdjustment) mDut).WriteDevice("SOUR:POW:LEV:IMM:AMPL "+high);
 			            ((ISourceAdjustment) mDut).WriteDevice("OUTP:STAT ON");
                         ((ISourceAdjustment) mDut).WriteDevice("INIT:CONT OFF");
                         ((ISourceAdjustment) mDut).WriteDevice("INIT;*OPC?");

@@ -194,7 +194,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     // Power_2.
                     if (j_loop1 % PortCount == 1)
                     {
-                        mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL " + Convert.ToString(Power_3));  //sset source power
+                        mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL " + Power_3);  //sset source power
                         if (useFrontEndGain)
                             mDut.WriteDevice("SERV:POW:FEND:GAIN 0");                            //sset source gain
                         mDut.WriteDevice("MPAD:GAIN OFF");
@@ -207,7 +207,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     else
                         if (j_loop1 % PortCount == 2)
                         {
-                            mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL " + Convert.ToString(Power_1));  //sset source power
+                            mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL " + Power_1);  //sset source power
                             if (useFrontEndGain)
                                 mDut.WriteDevice("SERV:POW:FEND:GAIN 8");
                             mDut.WriteDevice("MPAD:GAIN ON");
@@ -218,7 +218,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
                         else
                         {
-                            mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL " + Convert.ToString(Power_2));  //sset source power
+                            mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL " + Power_2);  //sset source power
                             if (useFrontEndGain)
                                 mDut.WriteDevice("SERV:POW:FEND:GAIN 8");
                             mDut.WriteDevice("MPAD:GAIN ON");

@@ -212,19 +212,17 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
 
         private double initAT123(double[] dAttenuatorSettings, string sDetectionNode)
         {
-            double dAverage = 0.0;
             SelfTestUtils.setAT1orAT2((int)dAttenuatorSettings[0], "AT1", mDut);
             SelfTestUtils.setAT1orAT2((int)dAttenuatorSettings[1], "AT2", mDut);
-            SelfTestUtils.setAT3((double)dAttenuatorSettings[2], mDut);
-            dAverage = ReadAndAverage(sDetectionNode, mDut);
-            return dAverage;
+            SelfTestUtils.setAT3(dAttenuatorSettings[2], mDut);
+            return ReadAndAverage(sDetectionNode, mDut);
         }
 
         private void initAT123(double[] dAttenuatorSettings)
         {
             SelfTestUtils.setAT1orAT2((int)dAttenuatorSettings[0], "AT1", mDut);
             SelfTestUtils.setAT1orAT2((int)dAttenuatorSettings[1], "AT2", mDut);
-            SelfTestUtils.setAT3((double)dAttenuatorSettings[2], mDut);
+            SelfTestUtils.setAT3(dAttenuatorSettings[2], mDut);
             SelfTestUtils.ChangeOutputMode("Bypass", mDut);
         }
 

@@ -67,13 +67,13 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                         case "AnalogFPGA":
                             // The latch value is truncated to an int before the comparison with
                             // the CSV minimum.
-                            source = (int)((ISourceAdjustment)mDut).ReadLatch("SRCC FPGA_REV_ANALOG");
+                            source = (int)mDut.ReadLatch("SRCC FPGA_REV_ANALOG");
                             break;
                         case "DigitalFPGA":
-                            source = (int)((ISourceAdjustment)mDut).ReadLatch("SRCC FPGA_REV_DIGITAL");
+                            source = (int)mDut.ReadLatch("SRCC FPGA_REV_DIGITAL");
                             break;
                         case "CRFS_FPGA":
-                            source = (int)((ISourceAdjustment)mDut).ReadLatch("CRFS FPGA_CODE_REV");
+                            source = (int)mDut.ReadLatch("CRFS FPGA_CODE_REV");
                             break;
                         default:
                             throw new ArgumentException("No subtest named " + testname);

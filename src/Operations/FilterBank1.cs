@@ -126,7 +126,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             double[] dMeasCurrent = new double[10];
 
             //read the device
-            double dMeasurementValue = dut.ReadAbus(sDetectionNode, 1, 5.0, 1.0);
+            dut.ReadAbus(sDetectionNode, 1, 5.0, 1.0);
             //Take 10 measurements and average them
             for (int iCount = 0; iCount < 10; iCount++)
             {

@@ -92,7 +92,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
         public override PrimaryOutcome UserRun(object[] vars)
         {
             //Setup for progress bar.
-            SetProgressBarTotalSteps((int)reqSubTests.Count);
+            SetProgressBarTotalSteps(reqSubTests.Count);
             ////Record each status for each line
             string units, det_node;
             double ll, ul,ll2,ul2, freq, uncty,scaling;

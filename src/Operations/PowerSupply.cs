@@ -117,8 +117,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             System.Collections.ArrayList resultFrom = new System.Collections.ArrayList();
             // status and output hold one slot per row and are indexed by row.
             System.Collections.Generic.List<char> status = new System.Collections.Generic.List<char>(new char[reqSubTests.Count]);
-            double[] d = new double[reqSubTests.Count];
-            System.Collections.Generic.List<double> output = new System.Collections.Generic.List<double>(d);
+            System.Collections.Generic.List<double> output = new System.Collections.Generic.List<double>(new double[reqSubTests.Count]);
 
             // Duration is timed from the start of the run only; setup time is not included.
             DateTime startTime = DateTime.Now;
@@ -144,8 +143,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
 
                     // The reading is averaged from the named detection node and compared as
                     // returned.
-                    double calvalue = SelfTestUtils.ReadAndAverage(detectionNode, mDut);
-                    output[i] = calvalue;
+                    output[i] = SelfTestUtils.ReadAndAverage(detectionNode, mDut);
 
                     // Both limits are inclusive here, unlike the strict comparisons in MaxPower
                     // and OutputAtten. A reading exactly on a limit passes.
