@@ -144,7 +144,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
           // freq is sized from the initial 3600 / 100 = 36 points per port, so it holds 8 * 36 * 2
           // = 576 entries, the same as marker, str_marker and status. These sizes are fixed here
           // and are not recomputed when points_per_port changes later.
-          int[] freq = new int[8 * (3600 / amp_start_freq) * 2];
+          int[] freq = new int[num_ports * points_per_port * 2];
           int marker_cntr=0;
           double amp;
           int freq_cntr = 0;
@@ -478,16 +478,15 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                               {
                                   ((ISourceAdjustment)mDut).WriteDevice("SOUR:FREQ " + Convert.ToString(start_freq) + " MHZ");
                                   // This value is overwritten further down with the same
-                                  // expression using amp_start_freq. The two writes agree only
-                                  // while amp_start_freq is 100.
+                                  // expression using amp_start_freq.
                                   freq[freq_cntr] = start_freq;
                                   ((ISourceAdjustment)mDut).WriteDevice("SENS:FREQ:CENT " + Convert.ToString(start_freq) + " MHZ");
                               }
                               else
                               {
-                                  ((ISourceAdjustment)mDut).WriteDevice("SOUR:FREQ " + Convert.ToString(start_freq + freq_stp * 100) + " MHZ");
-                                  freq[freq_cntr] = start_freq + freq_stp * 100;
-                                  ((ISourceAdjustment)mDut).WriteDevice("SENS:FREQ:CENT " + Convert.ToString(start_freq + freq_stp * 100) + " MHZ");
+                                  ((ISourceAdjustment)mDut).WriteDevice("SOUR:FREQ " + Convert.ToString(start_freq + freq_stp * amp_start_freq) + " MHZ");
+                                  freq[freq_cntr] = start_freq + freq_stp * amp_start_freq;
+                                  ((ISourceAdjustment)mDut).WriteDevice("SENS:FREQ:CENT " + Convert.ToString(start_freq + freq_stp * amp_start_freq) + " MHZ");
                               }
                               // The 250 ms wait comes before the *OPC? query, so the sweep that is
                               // started reflects the new switch and frequency settings.
@@ -596,8 +595,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                   double[] mpad7_amp0 = new double[points_per_port];
                   double[] mpad7_amp51 = new double[points_per_port];
                   double[,] rel_markers = new double[num_ports - 1, points_per_port];
-                  string[,] rel_markers_str = new string[7, points_per_port];
-                  string[,] rel_markers_status = new string[7, points_per_port];
+                  string[,] rel_markers_str = new string[num_ports - 1, points_per_port];
+                  string[,] rel_markers_status = new string[num_ports - 1, points_per_port];
 
                   // The flat buffer is split in blocks of points_per_port. Block 2p holds port p
                   // at the first power level and block 2p + 1 holds port p at the second. For

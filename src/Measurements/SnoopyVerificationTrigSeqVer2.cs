@@ -71,7 +71,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             int count = 0;
             int commaIndex = 0;
             string results = null;
-            string[] output = new string[24];
+            string[] output = new string[STEPS];
             int index;
             int loops = 0;
             // The carrier is 2 GHz. The same frequency is used for the basic-mode setup, every
