@@ -61,7 +61,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             // The progress bar advances once per row of the driving file, whether that subtest
             // passes, fails or throws.
             base.SetProgressBarTotalSteps(reqSubTests.Count);
-            string PADBtestname, PADBunit, xaxis, latch, onoff, units;
+            string PADBtestname, PADBunit, detectionNode, latch, onoff, units;
             double uncty, upper, lower;
             // A row whose name matches no case below throws and fails that row.
             double measuredValue = -200;
@@ -88,7 +88,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                         // starts.
                         drivingdata.GetData(subtestObj, "Lower Limits", out lower);
                         drivingdata.GetData(subtestObj, "Upper Limits", out upper);
-                        drivingdata.GetData(subtestObj, "Detection Node", out xaxis);
+                        drivingdata.GetData(subtestObj, "Detection Node", out detectionNode);
                         drivingdata.GetData(subtestObj, "DAC", out latch);
                         drivingdata.GetData(subtestObj, "ALC", out onoff);
                         drivingdata.GetData(subtestObj, "Uncty", out uncty);
@@ -107,7 +107,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                                 // With min 0, max 4096 and step 4095, the DAC is written at 0 and
                                 // then 4095, which gives two readings: arrayval[0] at code 0 and
                                 // arrayval[1] at code 4095.
-                                arrayval = changeAndMeasure(latch, xaxis, 0, 4096, 4095);
+                                arrayval = changeAndMeasure(latch, detectionNode, 0, 4096, 4095);
                                 measuredValue = Math.Abs(arrayval[0] - arrayval[1]);
                                 // Scales the difference from the node's units by 1000 before it is
                                 // compared with the limits. For example, 0.0123 becomes 12.3.
@@ -122,7 +122,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                         case "Ref DAC":  // Ref DAC
                                     DefaultALC();
                                     ToggleALC(onoff);
-                                    arrayval = changeAndMeasure(latch, xaxis, 0, 4096, 4095);
+                                    arrayval = changeAndMeasure(latch, detectionNode, 0, 4096, 4095);
                                     // These four cases keep the sign of the difference, so the
                                     // limits must allow for the direction in which the node moves
                                     // as the DAC rises.
@@ -135,9 +135,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                                     SelfTestUtils.Default_out(1000, mDut);
                                     ToggleALC(onoff);
                                     mDut.WriteLatch(latch, 0);
-                                    double measurement1 = SelfTestUtils.ReadAndAverage(xaxis, mDut);
+                                    double measurement1 = SelfTestUtils.ReadAndAverage(detectionNode, mDut);
                                     mDut.WriteLatch(latch, 4095);
-                                    double measurement2 = SelfTestUtils.ReadAndAverage(xaxis, mDut);
+                                    double measurement2 = SelfTestUtils.ReadAndAverage(detectionNode, mDut);
                                     measuredValue = Math.Abs(measurement2 - measurement1);
                                     break;
                         case "Integrator Hold Mode":  // Integrator Hold Mode
@@ -217,9 +217,9 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
             SelfTestUtils.setAT1orAT2(2, "AT2", dut);
             SelfTestUtils.setAT3(24, dut);
             // get reading from ALC Det
-            double measurement3 = SelfTestUtils.ReadAndAverage("ABUS_ALC_DETECTOR",dut);
+            double measurement = SelfTestUtils.ReadAndAverage("ABUS_ALC_DETECTOR",dut);
             int startAT = 24;
-            while (measurement3 > -.03)
+            while (measurement > -.03)
             {
                 if (startAT == 2)
                 {
@@ -229,7 +229,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Operations
                 {
                     startAT--;
                     SelfTestUtils.setAT3(startAT, dut);
-                    measurement3 = SelfTestUtils.ReadAndAverage("ABUS_ALC_DETECTOR",dut);
+                    measurement = SelfTestUtils.ReadAndAverage("ABUS_ALC_DETECTOR",dut);
                 }
             }
             return;
