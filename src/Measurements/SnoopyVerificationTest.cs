@@ -129,7 +129,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
           double upper_limit=0, lower_limit= 0, current_value;
           string condition_name;
           int amp_start_freq = 100;
-          string strIDNResponse;
+          string strResponse;
           // With a 100 MHz step this gives 36 points per port. The default sweep runs from 100 MHz
           // up to 100 + 35 * 100 = 3600 MHz. No point is taken at stop_freq on this path.
           int points_per_port = 3600 / amp_start_freq;
@@ -139,7 +139,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
           double[] marker = new double[num_ports * points_per_port * 2];
           string[] str_marker = new string[num_ports * points_per_port * 2];
           string[] status = new string[num_ports * points_per_port * 2];
-          string strTemp;
+          string strCardData;
           int temp;
           // freq is sized from the initial 3600 / 100 = 36 points per port, so it holds 8 * 36 * 2
           // = 576 entries, the same as marker, str_marker and status. These sizes are fixed here
@@ -180,12 +180,12 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
               {
                   // Check for pro-rev board
                   ((ISourceAdjustment)mDut).WriteDevice("SERV:CARD:DATA? \"Multi-Port Adaptor\"");
-                  strTemp = ((ISourceAdjustment)mDut).ReadDevice();
+                  strCardData = ((ISourceAdjustment)mDut).ReadDevice();
                   // The first two characters of the adaptor card data reply pick one of three
                   // setups. Substring throws if the reply is shorter than two characters. The
                   // catch below then turns that into a failed run, and the finally block still
                   // unlocks the latches.
-                  if (strTemp.Substring(0, 2) == "97")
+                  if (strCardData.Substring(0, 2) == "97")
                   {
                       is_prorev = true;
 
@@ -194,7 +194,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                       ((ISourceAdjustment)mDut).WriteDevice(":CONF:SAN;*WAI");
                       ((ISourceAdjustment)mDut).WriteDevice("SENS:FREQ:SPAN 50 KHZ");
                   }
-                  else if (strTemp.Substring(0, 2) == "98")
+                  else if (strCardData.Substring(0, 2) == "98")
                   {
                       is_N6854A = true;
                       ((ISourceAdjustment)mDut).WriteDevice(":INST:SEL BASIC;*OPC?");
@@ -459,7 +459,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                               // This reply is read to keep the instrument's output queue in step.
                               // The value is not used; the same variable is overwritten by the
                               // *OPC? reply in the sweep.
-                              strIDNResponse = ((ISourceAdjustment)mDut).ReadDevice();
+                              strResponse = ((ISourceAdjustment)mDut).ReadDevice();
                           }
 
                           // The counters marker_cntr and freq_cntr run through all ports and
@@ -492,7 +492,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                               // started reflects the new switch and frequency settings.
                               System.Threading.Thread.Sleep(250);  // Give it time to settle some before querying the spec an, I think necessary for multiport section, otherwise the SA grabs data from before the switch settles out
                               ((ISourceAdjustment)mDut).WriteDevice("INIT;*OPC?");
-                              strIDNResponse = ((ISourceAdjustment)mDut).ReadDevice();
+                              strResponse = ((ISourceAdjustment)mDut).ReadDevice();
                               if (!is_N6854A)
                               {
                                   ((ISourceAdjustment)mDut).WriteDevice("CALC:MARK1:MAX");

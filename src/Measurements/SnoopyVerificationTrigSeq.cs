@@ -59,11 +59,11 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             string condName;
 
             int num_of_sweeps = 3;
-            int y = 8;
+            int num_paths = 8;
             bool overAll = true;
             DateTime StartTime = DateTime.Now;
            
-	        int NROWS = y*num_of_sweeps;
+	        int NROWS = num_paths*num_of_sweeps;
 	        double [] testArray = new double[NROWS];
 	        string [] measStatus = new string[NROWS];
             String [] waveStr = new String [NROWS];
@@ -308,7 +308,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 // arrays must stay in the same step order as the instrument lists.
                 int idx1 = 0;
                 int ii1 = 0;
-		        for (ii1 = 0; ii1 < y; ii1++)
+		        for (ii1 = 0; ii1 < num_paths; ii1++)
 		        {
 			        cnt = ii1;
 			
@@ -354,7 +354,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
 		        }
 
-		        for (ii1 = 0; ii1 < y; ii1++)
+		        for (ii1 = 0; ii1 < num_paths; ii1++)
 		        {
 			        cnt = ii1;
 

@@ -63,7 +63,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
             int NUM_ACQ = 3;
             int NUM_PORT_TEST = 8;
             int STEPS = 24;
-            bool done;
+            bool readingPassed;
             bool  tPass = true;
 		    double[]  perfActuals = new double[NUM_PORT_TEST * NUM_ACQ];
 		    string[] perfMeasLabel = new string[NUM_PORT_TEST * NUM_ACQ];
@@ -371,7 +371,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
                             count = count + 1;
 		           
-                            done = MiscUtils.CheckLimits(val,limitlo,limithi);
+                            readingPassed = MiscUtils.CheckLimits(val,limitlo,limithi);
 
             				// The condition is reported with the label of the reading just
             				// checked. count has already been advanced, hence count - 1.
@@ -380,11 +380,11 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 														val, 
 														limithi,
 														limitlo,
-														done ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
+														readingPassed ? CalTestStatusEnum.Pass : CalTestStatusEnum.Fail);
 
             				// tPass stays false once any reading falls outside its window, but
             				// every remaining reading is still checked and reported.
-            				tPass = tPass && done;
+            				tPass = tPass && readingPassed;
 		
 				            PauseService.Check(this);
 				            IncrementProgress();
