@@ -119,174 +119,174 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 				{
                     //----- Measurement -------------------
 
-		            ((IInstrument) mDut).TimeOut_ms = 120000;
+		            mDut.TimeOut_ms = 120000;
 
                     //Basic mode
                         // Make sure Instrument = Basic then freq, Power Fixed and Bitmap off 
 
-			            ((ISourceAdjustment) mDut).WriteDevice("INST:SEL BASIC;*OPC?");
+			            mDut.WriteDevice("INST:SEL BASIC;*OPC?");
                         // Several commands end in *OPC?, and the reply has to be read each time,
                         // even though it is never checked. An unread reply would otherwise be
                         // returned by the next ReadDevice and shift every later response.
-                        results = ((ISourceAdjustment) mDut).ReadDevice();
+                        results = mDut.ReadDevice();
 
-            			((ISourceAdjustment) mDut).WriteDevice("SOUR:LIST:MPAD:PORT:OUTP:BITM:MODE FIXED");
+            			mDut.WriteDevice("SOUR:LIST:MPAD:PORT:OUTP:BITM:MODE FIXED");
 
-                        ((ISourceAdjustment) mDut).WriteDevice("FREQ:CENT " + Convert.ToString(startFreq));
-			            ((ISourceAdjustment) mDut).WriteDevice("FREQ:SPAN 5 KHZ");
-			            ((ISourceAdjustment) mDut).WriteDevice("SPEC:AVER:COUNT 5");
+                        mDut.WriteDevice("FREQ:CENT " + Convert.ToString(startFreq));
+			            mDut.WriteDevice("FREQ:SPAN 5 KHZ");
+			            mDut.WriteDevice("SPEC:AVER:COUNT 5");
 
-                        ((ISourceAdjustment) mDut).WriteDevice("SOUR:FREQ "+ Convert.ToString(startFreq));
+                        mDut.WriteDevice("SOUR:FREQ "+ Convert.ToString(startFreq));
 
-                        ((ISourceAdjustment) mDut).WriteDevice("FEED:RF:PORT RFIN");
-                        ((ISourceAdjustment) mDut).WriteDevice("FEED:RF:PORT:OUTPUT RFOUT");
+                        mDut.WriteDevice("FEED:RF:PORT RFIN");
+                        mDut.WriteDevice("FEED:RF:PORT:OUTPUT RFOUT");
 
-                        ((ISourceAdjustment) mDut).WriteDevice("MPAD 1");
+                        mDut.WriteDevice("MPAD 1");
 
-                        ((ISourceAdjustment) mDut).WriteDevice("SOUR:POW:LEV:IMM:AMPL "+high);
-			            ((ISourceAdjustment) mDut).WriteDevice("OUTP:STAT ON");
-                        ((ISourceAdjustment) mDut).WriteDevice("INIT:CONT OFF");
-                        ((ISourceAdjustment) mDut).WriteDevice("INIT;*OPC?");
+                        mDut.WriteDevice("SOUR:POW:LEV:IMM:AMPL "+high);
+			            mDut.WriteDevice("OUTP:STAT ON");
+                        mDut.WriteDevice("INIT:CONT OFF");
+                        mDut.WriteDevice("INIT;*OPC?");
 			
                         // This read consumes the *OPC? reply from the basic-mode INIT, so the
                         // basic-mode measurement has finished before the instrument switches
                         // modes.
-                        results = ((ISourceAdjustment) mDut).ReadDevice();
+                        results = mDut.ReadDevice();
 
             //Switch 2090 measurment mode to Sequence Analyzer mode 
 	
-                    ((ISourceAdjustment) mDut).WriteDevice("INST:SEL SEQAN;*OPC?");
+                    mDut.WriteDevice("INST:SEL SEQAN;*OPC?");
                     // This read consumes the *OPC? reply from the mode switch before the list
                     // configuration is sent.
-                    results = ((ISourceAdjustment) mDut).ReadDevice();
+                    results = mDut.ReadDevice();
 
-		            ((ISourceAdjustment) mDut).WriteDevice("INIT:CONT OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("FEED:RF:PORT RFIN");
-                    ((ISourceAdjustment) mDut).WriteDevice("FEED:RF:PORT:OUTPut RFOut");
+		            mDut.WriteDevice("INIT:CONT OFF");
+                    mDut.WriteDevice("FEED:RF:PORT RFIN");
+                    mDut.WriteDevice("FEED:RF:PORT:OUTPut RFOut");
 
-		            ((ISourceAdjustment) mDut).WriteDevice(":MPADapter 1");
+		            mDut.WriteDevice(":MPADapter 1");
 
-                	((ISourceAdjustment) mDut).WriteDevice("OUTP ON");
-		            ((ISourceAdjustment) mDut).WriteDevice("SOUR:LIST:MPAD:PORT:OUTP:BITM:MODE LIST");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:NUMBer:STEPs "+ System.Convert.ToString(STEPS));
+                	mDut.WriteDevice("OUTP ON");
+		            mDut.WriteDevice("SOUR:LIST:MPAD:PORT:OUTP:BITM:MODE LIST");
+                    mDut.WriteDevice(":SOURce:LIST:NUMBer:STEPs "+ System.Convert.ToString(STEPS));
 
 
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP1:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,1");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP2:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,1");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP3:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + low+"dBm,'CW',CONT,1,OFF,1");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP4:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,2");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP5:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,2");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP6:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,2");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP7:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,4");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP8:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,4");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP9:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,4");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP10:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,8");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP11:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,8");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP12:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,8");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP13:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,16");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP14:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,16");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP15:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,16");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP16:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,32");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP17:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,32");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP18:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,32");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP19:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,64");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP20:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,64");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP21:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,64");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP22:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,128");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP23:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,128");
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST:STEP24:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,128");
+                    mDut.WriteDevice(":SOURce:LIST:STEP1:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,1");
+                    mDut.WriteDevice(":SOURce:LIST:STEP2:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,1");
+                    mDut.WriteDevice(":SOURce:LIST:STEP3:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + low+"dBm,'CW',CONT,1,OFF,1");
+                    mDut.WriteDevice(":SOURce:LIST:STEP4:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,2");
+                    mDut.WriteDevice(":SOURce:LIST:STEP5:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,2");
+                    mDut.WriteDevice(":SOURce:LIST:STEP6:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,2");
+                    mDut.WriteDevice(":SOURce:LIST:STEP7:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,4");
+                    mDut.WriteDevice(":SOURce:LIST:STEP8:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,4");
+                    mDut.WriteDevice(":SOURce:LIST:STEP9:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,4");
+                    mDut.WriteDevice(":SOURce:LIST:STEP10:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,8");
+                    mDut.WriteDevice(":SOURce:LIST:STEP11:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,8");
+                    mDut.WriteDevice(":SOURce:LIST:STEP12:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,8");
+                    mDut.WriteDevice(":SOURce:LIST:STEP13:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,16");
+                    mDut.WriteDevice(":SOURce:LIST:STEP14:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,16");
+                    mDut.WriteDevice(":SOURce:LIST:STEP15:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,16");
+                    mDut.WriteDevice(":SOURce:LIST:STEP16:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,32");
+                    mDut.WriteDevice(":SOURce:LIST:STEP17:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,32");
+                    mDut.WriteDevice(":SOURce:LIST:STEP18:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,32");
+                    mDut.WriteDevice(":SOURce:LIST:STEP19:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,64");
+                    mDut.WriteDevice(":SOURce:LIST:STEP20:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,64");
+                    mDut.WriteDevice(":SOURce:LIST:STEP21:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,64");
+                    mDut.WriteDevice(":SOURce:LIST:STEP22:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + highBias + "dBm,'CW',CONT,1,OFF,128");
+                    mDut.WriteDevice(":SOURce:LIST:STEP23:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) +"," + high +"dBm,'CW',CONT,1,OFF,128");
+                    mDut.WriteDevice(":SOURce:LIST:STEP24:SET INT,1ms,NONE,DOWN,"+ System.Convert.ToString(startFreq) + "," + low+"dBm,'CW',CONT,1,OFF,128");
                  
-                    ((ISourceAdjustment) mDut).WriteDevice(":SOURce:LIST ON");
+                    mDut.WriteDevice(":SOURce:LIST ON");
 
-		            ((ISourceAdjustment) mDut).WriteDevice("LSEQuencer:MPADapter:PORT:INPut:MODE LIST");
-		            ((ISourceAdjustment) mDut).WriteDevice("LSEQuencer:NUMBer:ACQuire "+System.Convert.ToString(STEPS));
+		            mDut.WriteDevice("LSEQuencer:MPADapter:PORT:INPut:MODE LIST");
+		            mDut.WriteDevice("LSEQuencer:NUMBer:ACQuire "+System.Convert.ToString(STEPS));
 
-		            ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+loGain+","+RFIO4+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ1:AST1:SETup .001, .002, 1," + trigPulse);
+		            mDut.WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+loGain+","+RFIO4+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ1:AST1:SETup .001, .002, 1," + trigPulse);
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ2:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO4+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ2:AST1:SETup .001, .002, 1," + high);
+                    mDut.WriteDevice(":LSEQ:ACQ2:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO4+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ2:AST1:SETup .001, .002, 1," + high);
 		            
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ3:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO4+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ3:AST1:SETup .001, .002, 1," + high);
+                    mDut.WriteDevice(":LSEQ:ACQ3:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO4+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ3:AST1:SETup .001, .002, 1," + high);
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ4:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiGain+","+RFIO5+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ4:AST1:SETup .001, .002, 1," +trigPulse);
+                    mDut.WriteDevice(":LSEQ:ACQ4:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiGain+","+RFIO5+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ4:AST1:SETup .001, .002, 1," +trigPulse);
 		             
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ5:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO5+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ5:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ5:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO5+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ5:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ6:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO5+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ6:AST1:SETup .001, .002, 1," +high);
+                    mDut.WriteDevice(":LSEQ:ACQ6:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO5+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ6:AST1:SETup .001, .002, 1," +high);
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ7:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask1+","+RFIO6+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ7:AST1:SETup .001, .002, 1," +trigPulse );
+                    mDut.WriteDevice(":LSEQ:ACQ7:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask1+","+RFIO6+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ7:AST1:SETup .001, .002, 1," +trigPulse );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ8:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO6+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ8:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ8:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO6+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ8:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ9:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO6+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ9:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ9:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO6+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ9:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ10:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask2+","+RFIO7+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ10:AST1:SETup .001, .002, 1," +trigPulse );
+                    mDut.WriteDevice(":LSEQ:ACQ10:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask2+","+RFIO7+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ10:AST1:SETup .001, .002, 1," +trigPulse );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ11:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO7+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ11:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ11:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO7+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ11:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ12:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO7+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ12:AST1:SETup .001, .002, 1,"+high);
+                    mDut.WriteDevice(":LSEQ:ACQ12:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO7+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ12:AST1:SETup .001, .002, 1,"+high);
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ13:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+loGain+","+RFIO0+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ13:AST1:SETup .001, .002, 1," +trigPulse );
+                    mDut.WriteDevice(":LSEQ:ACQ13:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+loGain+","+RFIO0+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ13:AST1:SETup .001, .002, 1," +trigPulse );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ14:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO0+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ14:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ14:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO0+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ14:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ15:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO0+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ15:AST1:SETup .001, .002, 1,"+high);
+                    mDut.WriteDevice(":LSEQ:ACQ15:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO0+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ15:AST1:SETup .001, .002, 1,"+high);
 
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ16:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiGain+","+RFIO1+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ16:AST1:SETup .001, .002, 1," +trigPulse );
+                    mDut.WriteDevice(":LSEQ:ACQ16:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiGain+","+RFIO1+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ16:AST1:SETup .001, .002, 1," +trigPulse );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ17:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO1+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ17:AST1:SETup .001, .002, 1," + high );
+                    mDut.WriteDevice(":LSEQ:ACQ17:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO1+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ17:AST1:SETup .001, .002, 1," + high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ18:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO1+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ18:AST1:SETup .001, .002, 1," + high );
+                    mDut.WriteDevice(":LSEQ:ACQ18:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO1+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ18:AST1:SETup .001, .002, 1," + high );
 		             
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ19:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask1+","+RFIO2+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ19:AST1:SETup .001, .002, 1,"+trigPulse );
+                    mDut.WriteDevice(":LSEQ:ACQ19:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask1+","+RFIO2+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ19:AST1:SETup .001, .002, 1,"+trigPulse );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ20:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO2+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ20:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ20:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO2+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ20:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ21:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO2+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ21:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ21:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO2+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ21:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ22:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask2+","+RFIO3+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ22:AST1:SETup .001, .002, 1,"+trigPulse );
+                    mDut.WriteDevice(":LSEQ:ACQ22:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+trigPulse+",ZERO,1ms,50ms,IMM,"+trigPulse+",0,Internal,"+hiMask2+","+RFIO3+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ22:AST1:SETup .001, .002, 1,"+trigPulse );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ23:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO3+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ23:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ23:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO3+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ23:AST1:SETup .001, .002, 1," +high );
 		              
-                    ((ISourceAdjustment) mDut).WriteDevice(":LSEQ:ACQ24:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO3+",OFF");
-                    ((ISourceAdjustment) mDut).WriteDevice("LSEQ:ACQ24:AST1:SETup .001, .002, 1," +high );
+                    mDut.WriteDevice(":LSEQ:ACQ24:SET NONE,NONE,MS,"+Convert.ToString(startFreq)+"Hz,1,"+high+",ZERO,1ms,50ms,IMM,"+high+",0,Internal,"+high+","+RFIO3+",OFF");
+                    mDut.WriteDevice("LSEQ:ACQ24:AST1:SETup .001, .002, 1," +high );
 
 
-		            ((ISourceAdjustment) mDut).WriteDevice(":LSEQuencer:INCLude:SOURce YES");
+		            mDut.WriteDevice(":LSEQuencer:INCLude:SOURce YES");
 
-                    ((ISourceAdjustment) mDut).WriteDevice("*OPC?");
+                    mDut.WriteDevice("*OPC?");
 		            // Waiting on *OPC? here makes sure all the step and acquisition definitions
 		            // have been accepted before the sequence is started.
-		            results = ((ISourceAdjustment) mDut).ReadDevice();
+		            results = mDut.ReadDevice();
 
 		            // INIT, wait, read result
                     System.Threading.Thread.Sleep(1000);
-                    ((ISourceAdjustment) mDut).WriteDevice("INIT:LSEQ");
+                    mDut.WriteDevice("INIT:LSEQ");
 
-                     ((ISourceAdjustment) mDut).WriteDevice("STAT:OPER:COND?");
-                    results = ((ISourceAdjustment) mDut).ReadDevice();
+                     mDut.WriteDevice("STAT:OPER:COND?");
+                    results = mDut.ReadDevice();
 
                     // This loop polls the operation condition register until it reads "0", meaning
                     // the list sequence has finished. The count caps the number of polls, not
@@ -295,8 +295,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                     while ((results.TrimEnd('\n')!="0") && loops<100000)
                     {
                         loops++;
-                        ((ISourceAdjustment) mDut).WriteDevice("STAT:OPER:COND?");
-                        results = ((ISourceAdjustment) mDut).ReadDevice();
+                        mDut.WriteDevice("STAT:OPER:COND?");
+                        results = mDut.ReadDevice();
                     }
 
                     // If the register is still nonzero after the poll limit, the test stops here.
@@ -307,8 +307,8 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 
         		   for (test = 0; test < STEPS; test++)
                     {
-       		            ((ISourceAdjustment) mDut).WriteDevice("FETCH:LSEQ:ACQ"+Convert.ToString(test+1) + "?");
-		                results = ((ISourceAdjustment) mDut).ReadDevice();
+       		            mDut.WriteDevice("FETCH:LSEQ:ACQ"+Convert.ToString(test+1) + "?");
+		                results = mDut.ReadDevice();
 				for (index=0;index<11;index++)
 				{
 					commaIndex = results.IndexOf(",");
