@@ -72,7 +72,7 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 	
 	        int x,i;
 	        int cnt = 0;
-	        uint SA = 2000000000;
+	        uint startFreq = 2000000000;
 	        int commaIndex=0;
 	        string meas = null;
 
@@ -110,22 +110,22 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 		        // Sixteen source steps in high/low pairs at the same frequency; the last field
 		        // doubles each pair (1, 2, 4 ... 128), one bit per adapter output port, so step
 		        // 2k-1 is high bias and step 2k low bias on the same port.
-		        mDut.WriteDevice(":SOURce:LIST:STEP1:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,1");
-		        mDut.WriteDevice(":SOURce:LIST:STEP2:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,1");
-		        mDut.WriteDevice(":SOURce:LIST:STEP3:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,2");
-		        mDut.WriteDevice(":SOURce:LIST:STEP4:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,2");
-		        mDut.WriteDevice(":SOURce:LIST:STEP5:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,4");
-		        mDut.WriteDevice(":SOURce:LIST:STEP6:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,4");
-		        mDut.WriteDevice(":SOURce:LIST:STEP7:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,8");
-		        mDut.WriteDevice(":SOURce:LIST:STEP8:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,8");
-		        mDut.WriteDevice(":SOURce:LIST:STEP9:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,16");
-		        mDut.WriteDevice(":SOURce:LIST:STEP10:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,16");
-		        mDut.WriteDevice(":SOURce:LIST:STEP11:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,32");
-		        mDut.WriteDevice(":SOURce:LIST:STEP12:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,32");
-		        mDut.WriteDevice(":SOURce:LIST:STEP13:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,64");
-		        mDut.WriteDevice(":SOURce:LIST:STEP14:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,64");
-		        mDut.WriteDevice(":SOURce:LIST:STEP15:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbias + "dBm,'CW',CONT,1,OFF,128");
-		        mDut.WriteDevice(":SOURce:LIST:STEP16:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + lowbias + "dBm,'CW',CONT,1,OFF,128");
+		        mDut.WriteDevice(":SOURce:LIST:STEP1:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,1");
+		        mDut.WriteDevice(":SOURce:LIST:STEP2:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,1");
+		        mDut.WriteDevice(":SOURce:LIST:STEP3:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,2");
+		        mDut.WriteDevice(":SOURce:LIST:STEP4:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,2");
+		        mDut.WriteDevice(":SOURce:LIST:STEP5:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,4");
+		        mDut.WriteDevice(":SOURce:LIST:STEP6:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,4");
+		        mDut.WriteDevice(":SOURce:LIST:STEP7:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,8");
+		        mDut.WriteDevice(":SOURce:LIST:STEP8:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,8");
+		        mDut.WriteDevice(":SOURce:LIST:STEP9:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,16");
+		        mDut.WriteDevice(":SOURce:LIST:STEP10:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,16");
+		        mDut.WriteDevice(":SOURce:LIST:STEP11:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,32");
+		        mDut.WriteDevice(":SOURce:LIST:STEP12:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,32");
+		        mDut.WriteDevice(":SOURce:LIST:STEP13:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,64");
+		        mDut.WriteDevice(":SOURce:LIST:STEP14:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,64");
+		        mDut.WriteDevice(":SOURce:LIST:STEP15:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbias + "dBm,'CW',CONT,1,OFF,128");
+		        mDut.WriteDevice(":SOURce:LIST:STEP16:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + lowbias + "dBm,'CW',CONT,1,OFF,128");
 		
 		        mDut.WriteDevice(":SOURce:LIST ON");
 		        mDut.WriteDevice("LSEQuencer:MPADapter:PORT:INPut:MODE LIST");
@@ -134,52 +134,52 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 		        // The acquisitions also come in pairs on one RFIO input, so acquisition 2k-1 reads
 		        // the high-bias step and 2k the low-bias step; the parsing loop below depends on
 		        // this odd/even order.
-		        mDut.WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO4,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO4,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ1:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ2:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO4,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ2:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO4,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ2:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ3:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO5,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ3:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO5,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ3:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ4:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO5,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ4:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO5,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ4:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 
-		        mDut.WriteDevice(":LSEQ:ACQ5:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO6,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ5:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO6,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ5:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ6:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +"dBm" + ",0,Internal," + testPow + ",RFIO6,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ6:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +"dBm" + ",0,Internal," + testPow + ",RFIO6,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ6:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ7:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO7,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ7:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO7,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ7:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 
-		        mDut.WriteDevice(":LSEQ:ACQ8:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO7,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ8:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO7,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ8:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 
-		        mDut.WriteDevice(":LSEQ:ACQ9:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO0,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ9:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO0,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ9:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ10:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO0,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ10:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO0,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ10:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ11:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO1,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ11:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO1,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ11:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ12:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO1,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ12:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO1,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ12:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 
-		        mDut.WriteDevice(":LSEQ:ACQ13:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO2,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ13:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO2,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ13:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ14:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO2,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ14:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO2,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ14:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ15:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO3,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ15:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO3,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ15:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ16:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO3,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ16:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + testPow + ",ZERO,50ms,50ms,IMM," + testPow +",0,Internal," + testPow + ",RFIO3,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ16:AST1:SETup 0.010000, 0.015000, 1," + testPow);
 
 		        mDut.WriteDevice(":LSEQuencer:INCLude:SOURce YES");
@@ -226,14 +226,14 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
                 mDut.WriteDevice("INST:SEL SEQAN");
 		        mDut.WriteDevice("SOUR:LIST:MPAD:PORT:OUTP:BITM:MODE LIST");
 		        mDut.WriteDevice(":SOURce:LIST:NUMBer:STEPs 8");
-		        mDut.WriteDevice(":SOURce:LIST:STEP1:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,1");
-		        mDut.WriteDevice(":SOURce:LIST:STEP2:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,2");
-		        mDut.WriteDevice(":SOURce:LIST:STEP3:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,4");
-		        mDut.WriteDevice(":SOURce:LIST:STEP4:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,8");
-		        mDut.WriteDevice(":SOURce:LIST:STEP5:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,16");
-		        mDut.WriteDevice(":SOURce:LIST:STEP6:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,32");
-		        mDut.WriteDevice(":SOURce:LIST:STEP7:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,64");
-		        mDut.WriteDevice(":SOURce:LIST:STEP8:SET INT,1ms,NONE,DOWN," + Convert.ToString(SA) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,128");
+		        mDut.WriteDevice(":SOURce:LIST:STEP1:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,1");
+		        mDut.WriteDevice(":SOURce:LIST:STEP2:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,2");
+		        mDut.WriteDevice(":SOURce:LIST:STEP3:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,4");
+		        mDut.WriteDevice(":SOURce:LIST:STEP4:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,8");
+		        mDut.WriteDevice(":SOURce:LIST:STEP5:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,16");
+		        mDut.WriteDevice(":SOURce:LIST:STEP6:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,32");
+		        mDut.WriteDevice(":SOURce:LIST:STEP7:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,64");
+		        mDut.WriteDevice(":SOURce:LIST:STEP8:SET INT,1ms,NONE,DOWN," + Convert.ToString(startFreq) + "," + highbiasLIM + "dBm,'CW',CONT,1,OFF,128");
 		
 		        mDut.WriteDevice(":SOURce:LIST ON");
 		        mDut.WriteDevice("LSEQuencer:MPADapter:PORT:INPut:MODE LIST");
@@ -241,28 +241,28 @@ namespace Agilent.CalTest.Modules.CRFSourceSelfTest.Measurements
 		
 		        // The power field steps -10, -12, -14, -16 and repeats for the second four inputs;
 		        // each acquisition pairs with source step of the same number.
-		        mDut.WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-10,RFIO4,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ1:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-10,RFIO4,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ1:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 
-		        mDut.WriteDevice(":LSEQ:ACQ2:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-12,RFIO5,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ2:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-12,RFIO5,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ2:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ3:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-14,RFIO6,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ3:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-14,RFIO6,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ3:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ4:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-16,RFIO7,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ4:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-16,RFIO7,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ4:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ5:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-10,RFIO0,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ5:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-10,RFIO0,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ5:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ6:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-12,RFIO1,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ6:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-12,RFIO1,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ6:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ7:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-14,RFIO2,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ7:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-14,RFIO2,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ7:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
-		        mDut.WriteDevice(":LSEQ:ACQ8:SET NONE,NONE,MS," + Convert.ToString(SA) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-16,RFIO3,OFF");
+		        mDut.WriteDevice(":LSEQ:ACQ8:SET NONE,NONE,MS," + Convert.ToString(startFreq) + "Hz,1," + sweeptime + ",ZERO,500ms,500ms,IMM," + sweeptime +",0,Internal,-16,RFIO3,OFF");
 		        mDut.WriteDevice("LSEQ:ACQ8:AST1:SETup 0.010000, 0.015000, 1," + sweeptime);
 		
 		        mDut.WriteDevice(":LSEQuencer:INCLude:SOURce YES");
